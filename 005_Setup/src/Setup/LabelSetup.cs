@@ -54,7 +54,7 @@ namespace Setup
 
             // With the example above this is ^mylabel-(\d+)\.cvd$.
             s_pattern = string.Format(@"^{0}-(\d+)\.cvd$", lname);
-            s_fileFormat = string.Format("{0}-1.cvd", lname);
+            s_fileFormat = string.Format("{0}-{{0}}.cvd", lname);
 
         }
 

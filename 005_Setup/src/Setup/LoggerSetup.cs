@@ -54,7 +54,7 @@ namespace Setup
                         var file = Path.GetFileNameWithoutExtension(logFilePath);
                         var ext = Path.GetExtension(logFilePath);
 
-                        string[] logFiles = Directory.GetFiles(Path.GetDirectoryName(LoggerSetup.logFilePath), file + ".*");
+                        string[] logFiles = Directory.GetFiles(Path.GetDirectoryName(LoggerSetup.logFilePath), file + "*" + ext);
                         int no = 0;
                         foreach (var item in logFiles)
                         {

@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using Setup;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The install an installer would leave: the brand's registry key (in Mono's file registry)
+    /// pointing at a folder of the test run.
+    /// </summary>
+    public static class TestEnvironment
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "security-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+        public static string KeyPath => $"SOFTWARE\\{LabelSetup.CompanyName}\\{LabelSetup.LabelName}";
+
+        static TestEnvironment()
+        {
+            Install();
+        }
+
+        public static void Install()
+        {
+            Directory.CreateDirectory(Path.Combine(Root, LabelSetup.LabelName, "settings"));
+            Directory.CreateDirectory(Path.Combine(Root, "db"));
+            using (var key = Registry.LocalMachine.CreateSubKey(KeyPath))
+            {
+                key.SetValue("InstallFolder", Root);
+                key.SetValue("ProgramFolder", AppDomain.CurrentDomain.BaseDirectory);
+                key.SetValue("DatabaseFolder", Path.Combine(Root, "db"));
+            }
+        }
+
+        public static string NewFolder()
+        {
+            var folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+    }
+}
