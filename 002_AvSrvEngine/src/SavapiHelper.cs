@@ -59,7 +59,7 @@ namespace AvSrvEngine
 
             CurrentState = SavapiState.SavapiInitializing;
 
-            Savapi.Initialize(productId, ProtectionCloud.Enable, OnAccessScan.On, EngineReloadHandling.Default);
+            Savapi.Initialize(productId, ProtectionCloud.Enabled, OnAccessScan.Enabled, EngineReloadHandling.Automatic);
 
             CurrentState = SavapiState.SavapiInitialized;
             IsSavapiInitialized = true;
@@ -84,7 +84,8 @@ namespace AvSrvEngine
             Disinfect = 1,
             Delete = 2,
             Ignore = 3,
-            Error = 4
+            Error = 4,
+            DisplayInTaskbar, AccessDenied, Unknown, QuarantineItem = Quarantine, DeleteItem = Delete
         }
         public enum SavapiState
         {
@@ -100,6 +101,7 @@ namespace AvSrvEngine
             ReloadEngineEnded,
             UpdateError,
             ScanAborted,
+            Ready, Closed, Busy, PreLoad, WasMadeInformAtBoot, AltAceInformAtBoot, AceInformAtBoot, Scanning = ScanStarted, UpdateFailed = UpdateError,
         }
 
         /// <summary>
