@@ -31,12 +31,13 @@ using ErrorEventArgs = SavapiNET.ErrorEventArgs;
 namespace AvSrvEngine
 {
 	/// <summary>
-	/// Service that provides functions of AVIRA core engine. It inherits IAvServiceEng to enable NamedPipe communication with guest process.
+	/// Service that provides functions of AVIRA core engine. It inherits IAvServiceEng to enable NetTcp communication with guest process.
 	/// </summary>
 	[CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple)]
 	[ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = true, InstanceContextMode = InstanceContextMode.PerSession)]
     public class AvServiceEng : IAvServiceEng
     {
+        public static int HostPort = 8766;
         public ServiceHost Host;
 	    private int _scannerInstanceCount = 1;
 		#region private properties
@@ -805,7 +806,7 @@ namespace AvSrvEngine
                 string name = SavapiHelper.LabelNameNoSpace;
 
                 Host.AddServiceEndpoint(typeof(IAvServiceEng),
-                      new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
+                      new NetTcpBinding(SecurityMode.None)
                       {
                           MaxReceivedMessageSize = Int32.MaxValue,
                           MaxBufferPoolSize = Int32.MaxValue,
@@ -814,7 +815,7 @@ namespace AvSrvEngine
                           OpenTimeout = System.TimeSpan.MaxValue,
                           ReceiveTimeout = System.TimeSpan.MaxValue
                       },
-                    new Uri("net.pipe://localhost/" + name));
+                    new Uri($"net.tcp://localhost:{HostPort}/" + name));
 
                 Host.Faulted += OnHostFaulted;
                 Host.Opened += Host_Opened;
@@ -3328,7 +3329,7 @@ namespace AvSrvEngine
                 }
                 else
                 {
-                    string path = Path.Combine(Directory.GetDirectoryRoot(Environment.SystemDirectory), "av_temp");
+                    string path = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar), "av_temp");
                     try
                     {
                         DirectoryInfo di = new DirectoryInfo(path);
@@ -3953,7 +3954,7 @@ namespace AvSrvEngine
 			}
 			else if (commandText == "wscnotifyrenew")
 			{
-				WscNotifier.UpdateStatus(WSC_SECURITY_PRODUCT_STATE.WSC_SECURITY_PRODUCT_STATE_OFF, updatenow: true);
+				WscNotifier.UpdateStatus(WSC_SECURITY_PRODUCT_STATE.WSC_SECURITY_PRODUCT_STATE_OFF, upToDate: true);
 			}
 	    }
         

@@ -33,6 +33,7 @@ namespace AvSrvEngine
         /// Active Protection scan
         /// </summary>
         ActiveProtection = 4,
+        QuickScan = Quick, FullScan = Deep, CustomScan = Custom, Invalid = Unknown,
     }
 
     /// <summary>

@@ -49,8 +49,8 @@ namespace AvSrvEngine
             settings.Add("HistoryDirectory", SavapiHelper.HistoryFolder);
             settings.Add("ApEnabled", true);
             // Places the protection temp folder at the root of the system drive. With the system
-            // directory on C:, this gives C:\av_temp.
-            settings.Add("TempDirAp", System.IO.Path.Combine(System.IO.Directory.GetDirectoryRoot(System.Environment.SystemDirectory), @"av_temp"));
+            // directory on C:, this gives C:\av_temp; under Mono, where it is empty, /av_temp.
+            settings.Add("TempDirAp", System.IO.Path.Combine(System.IO.Path.GetPathRoot(System.Environment.SystemDirectory + System.IO.Path.DirectorySeparatorChar), @"av_temp"));
         }
 
         /// <summary>

@@ -615,9 +615,10 @@ namespace SavapiNET
             }
             catch (Exception msg) { LoggingHelper.TraceMessage("Uninitialize S" + msg.Message); /*silent*/ }
 
-            // free library if loaded
+            // free library if loaded, once: a second Uninitialize must not free it again
             if (savapiModuleHandle != nint.Zero)
                 NativeMethods.FreeLibrary(savapiModuleHandle);
+            savapiModuleHandle = nint.Zero;
             // uninit deletes sync structures
             Scanner.DisposeSyncStructures();
             // Cleared last so IsInitialized turns false only after teardown.

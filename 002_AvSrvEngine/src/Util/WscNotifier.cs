@@ -436,15 +436,15 @@ namespace AvSrvEngine.Util
         public static bool InitializeElamPpl()
         {
             AvServiceEng.Log.Write("WscNotifier InitializeElamPpl", false);
-            // Runs first and always rewrites the registry value, even when the initialization
-            // below fails.
-            ProviderName = GetLastProviderNameIfExist();
-
             bool auth = false;
             bool res = false;
 
             try
             {
+                // Runs first and always rewrites the registry value, even when the initialization
+                // below fails. Without WMI (as under Mono) it throws and the initialization stops here.
+                ProviderName = GetLastProviderNameIfExist();
+
                 // Installs the protected helper only when the service is absent. The installer
                 // waits up to about 10 seconds, and the service is started right after.
                 if (!ServiceExists("AMSProtectedService"))
