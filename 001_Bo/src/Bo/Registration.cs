@@ -223,7 +223,7 @@ namespace Bo
             {
                 var pdb = new System.Security.Cryptography.PasswordDeriveBytes(a, b);
 
-                genDES.Key = pdb.CryptDeriveKey("SHA1", "", 192, genDES.IV);
+                genDES.Key = pdb.GetBytes(192 / 8);
 
                 return genDES.Key;
             }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Threading;
 using System.Web;
 using Helper;
+using Licensing;
 using Setup;
 using Newtonsoft.Json;
 using Util.CryptoTools;

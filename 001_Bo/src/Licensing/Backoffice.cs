@@ -5,6 +5,7 @@ using System.Text;
 using Helper;
 using Newtonsoft.Json;
 using Setup;
+using Util.CryptoTools;
 
 namespace Licensing {
   /// <summary>
@@ -154,7 +155,7 @@ namespace Licensing {
 
       try {
         using ( var sr = new StreamReader(_backoffice) ) {
-          var decrypted = new Crypto().DecryptStringAes(sr.ReadToEnd());
+          var decrypted = Crypto.DecryptStringAes(sr.ReadToEnd());
           return JsonConvert.DeserializeObject<OnlineConfiguration>(
             decrypted);
         }
@@ -170,9 +171,8 @@ namespace Licensing {
     private void SaveConfigFile() {
       try {
         var json = JsonConvert.SerializeObject(OnlineConfig);
-        var crypt = new Crypto();
         using ( var sw = new StreamWriter(_backoffice,false) )
-          sw.Write(crypt.EncryptStringAes(json));
+          sw.Write(Crypto.EncryptStringAes(json));
       } catch ( Exception ee ) {
         Logger.AppendLine(ee.Message,"SaveCfgErr",true);
       }
