@@ -158,11 +158,11 @@ namespace Helper
                 Proxy.ConnectionEstablished += onConnection;
                 Proxy.ConnectionEstablished += connectionEstablished;
                 
-                Proxy.SavapiChangedState += new Helper.Proxy.AvServiceProxy.SavapiChangedStateDelegate(onAvStatusCallback);
+                Proxy.SavapiChangedState += new AvServiceProxy.SavapiChangedStateDelegate(onAvStatusCallback);
 
                 Proxy.OnOptionsLoad += onOptionsLoaded;
                 // Runs after the caller's handler, in the order subscribed.
-                Proxy.OnOptionsLoad += new Helper.Proxy.AvServiceProxy.ActionOnOptionsLoaded(onSettingsLoaded);
+                Proxy.OnOptionsLoad += new AvServiceProxy.ActionOnOptionsLoaded(onSettingsLoaded);
                 Proxy.CreateChannel();
             
 
@@ -210,7 +210,7 @@ namespace Helper
             }
             // The state callback is needed only during start-up; removing it here stops later
             // state changes from touching EngineInitialized.
-            Proxy.SavapiChangedState -= new Helper.Proxy.AvServiceProxy.SavapiChangedStateDelegate(onAvStatusCallback);
+            Proxy.SavapiChangedState -= new AvServiceProxy.SavapiChangedStateDelegate(onAvStatusCallback);
             // Success means only that the channel is connected; the engine or options may still
             // have timed out.
             return Proxy.IsConnected;

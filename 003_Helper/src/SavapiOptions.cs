@@ -126,8 +126,8 @@ namespace Helper
             settings.Add("ApEnabled", true);
             // For example, with Environment.SystemDirectory "C:\Windows\System32" the root is
             // "C:\" and this default becomes "C:\Temp". This key is separate from TempDirectory,
-            // which has no default.
-            settings.Add("TempDir", System.IO.Path.Combine(System.IO.Directory.GetDirectoryRoot(Environment.SystemDirectory), "Temp"));
+            // which has no default. Under Mono, where the system directory is empty, it is "/Temp".
+            settings.Add("TempDir", System.IO.Path.Combine(System.IO.Path.GetPathRoot(Environment.SystemDirectory + System.IO.Path.DirectorySeparatorChar), "Temp"));
         }
 
         /// <summary>

@@ -52,6 +52,7 @@ namespace Security.Tests
 
         public BoTests(BackofficeServer server)
         {
+            TestEnvironment.Install();
             _server = server;
             _server.Start();
             using (var user = Registry.CurrentUser.CreateSubKey(@"Software\" + LabelSetup.LabelNameNoSpace))

@@ -1,5 +1,4 @@
 using AvSrvEngine;
-using Helper.Properties;
 using Newtonsoft.Json;
 using Setup;
 using System;
@@ -549,8 +548,8 @@ namespace Helper.Proxy
         }
         public bool CreateChannel()
         {
-            _psFactory = new DuplexChannelFactory<IAvServiceEng>(new InstanceContext(this),new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
-            {MaxReceivedMessageSize = int.MaxValue, MaxBufferPoolSize = int.MaxValue, MaxBufferSize = int.MaxValue, OpenTimeout = TimeSpan.MaxValue, ReceiveTimeout = TimeSpan.MaxValue, CloseTimeout = TimeSpan.MaxValue}, new EndpointAddress("net.pipe://localhost/"+LabelSetup.LabelNameNoSpace));
+            _psFactory = new DuplexChannelFactory<IAvServiceEng>(new InstanceContext(this),new NetTcpBinding(SecurityMode.None)
+            {MaxReceivedMessageSize = int.MaxValue, MaxBufferPoolSize = int.MaxValue, MaxBufferSize = int.MaxValue, OpenTimeout = TimeSpan.MaxValue, ReceiveTimeout = TimeSpan.MaxValue, CloseTimeout = TimeSpan.MaxValue}, new EndpointAddress($"net.tcp://localhost:{AvServiceEng.HostPort}/"+LabelSetup.LabelNameNoSpace));
             _psFactory.Faulted += ProxyFaulted;
             _psFactory.Opened += ProxyOpened;
             _psFactory.Opening += psFactory_Opening;
@@ -1429,6 +1428,8 @@ namespace Helper.Proxy
 
         public void Dispose()
         {
+            // Mono's factory Abort leaves its channels open, so the channel is aborted as well.
+            (_proxy as IClientChannel)?.Abort();
             if (_psFactory != null)
             {
                 _psFactory?.Abort();
