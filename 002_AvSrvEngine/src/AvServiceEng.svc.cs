@@ -606,11 +606,11 @@ namespace AvSrvEngine
         {
             switch (e.ReloadEvent)
             {
-                case SavapiNET.ReloadEvent.Ready:
+                case SavapiNET.ReloadEvent.SignalReloadDone:
                     State = SavapiHelper.SavapiState.ReloadEngineEnded;
                     EngineReloaded();
                     break;
-                case SavapiNET.ReloadEvent.Reload:
+                case SavapiNET.ReloadEvent.ReloadStarted:
                     State = SavapiHelper.SavapiState.ReloadingEngine;
                     break;
             }
@@ -1648,7 +1648,7 @@ namespace AvSrvEngine
             {
                 if (CommMgr.IsOpen)
                 {
-                    CommMgr.Subscriber.OnAvPreScan(prescanData);
+                    lock (lockReport) CommMgr.Subscriber.OnAvPreScan(prescanData);
                 }
             }
             catch (CommunicationObjectAbortedException)
@@ -1930,16 +1930,17 @@ namespace AvSrvEngine
 
                         foreach (var data in _infectedFiles.GetConsumingEnumerable(TokenScanner))
                         {
-                            if (CommMgr.IsOpen)
-                            {
-                                CommMgr.Subscriber.OnAvReportFileStatusData(data);
-                            }
-
+                            // recorded first: ScanFinished saves the history once the collection is empty
                             if (HistoryFile != null)
                             {
                                 HistoryFile.FoundCount++;
                                 HistoryFile.IssueFiles.Add(data);
                                 data.ScannedSoFar = HistoryFile.TotalScanned;
+                            }
+
+                            if (CommMgr.IsOpen)
+                            {
+                                lock (lockReport) CommMgr.Subscriber.OnAvReportFileStatusData(data);
                             }
                         }
                     }
@@ -1993,6 +1994,7 @@ namespace AvSrvEngine
             }
         }
 
+        // Also held around each request-reply callback: Mono's duplex channel hands a reply to whichever call waits.
         private object lockReport = new object();
 
         private void OnScannerReportFileStatusData(object sender, FileStatusEventArgs e)
@@ -2272,6 +2274,7 @@ namespace AvSrvEngine
                 InstanceId = guid;
 
                 CommMgr?.GetSubscriber(guid, greeting);
+                pendingOperationsTimer?.Start();
 
                 return true;
             }
@@ -3619,6 +3622,7 @@ namespace AvSrvEngine
 				{
 					PendingOperationsQueue.Enqueue(PendingOperations.UpdateDatabase);
 				}
+				return;
 			}
 
             if (!Lock())

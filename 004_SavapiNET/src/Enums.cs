@@ -141,10 +141,7 @@ namespace SavapiNET
         ReloadStarted,
         SignalReloadDone,
         ReleaseScannerForEngineReload,
-        ReinitializeScanner,
-        // the names the service switches on
-        Reload = ReloadStarted,
-        Ready = SignalReloadDone
+        ReinitializeScanner
     }
 
     public enum OnAccessScanAction

@@ -10,7 +10,8 @@
  *   Options are stored per instance and returned; the read-only ones come from the definitions.
  *   On-access: instances are created and destroyed through the init/uninit callbacks; while started,
  *   files written in the folders listed in the environment variable SAVAPI_STUB_WATCH (separated by
- *   ':') are scanned through them, with the on-access result asked last.
+ *   ':') are scanned through them, with the on-access result asked after the verdict and the file then
+ *   reported NoScanNecessary, which ends its sequence.
  * No key file is read or made.
  */
 #define _GNU_SOURCE
@@ -31,7 +32,7 @@
 enum { SUCCESS, BUSY, INVALID_PARAMETER, NOT_INITIALIZED, ALREADY_INITIALIZED, FILE_NOT_FOUND,
        FILE_INACCESSIBLE, FILE_ALREADY_SCANNING, EXPIRED, NOT_ENOUGH_RIGHTS, ERROR };
 /* ScanStatus, CallbackEvent, LoggingLevel, OnAccessScanAction as in SavapiNET */
-enum { CLEAN, INFECTED, SUSPICIOUS, SCAN_ERROR };
+enum { CLEAN, INFECTED, SUSPICIOUS, SCAN_ERROR, NO_SCAN_NECESSARY = 6 };
 enum { PRESCAN, ARCHIVE_OPEN, FILE_STATUS, OA_FILE_RESULT };
 enum { LOG_NONE, LOG_ERROR, LOG_WARNING, LOG_INFO };
 enum { ALLOW_ACCESS, DENY_ACCESS };
@@ -512,6 +513,7 @@ static void oa_scan(const char *path)
             chmod(path, 0);
             logf_(LOG_INFO, "Access denied: %s", path);
         }
+        report(in, FILE_STATUS, path, NO_SCAN_NECESSARY, "", "", "");
     }
     pthread_mutex_unlock(&oa_lock);
 }

@@ -378,7 +378,7 @@ namespace AvSrvEngine.Util
                 return path;
 
             StringBuilder builder = new StringBuilder(path);
-            int last = path.LastIndexOf('\\');
+            int last = path.LastIndexOfAny(new[] { '\\', '/' });
 
             // A last separator at index 2 means only a drive root such as "C:\file" exists, so
             // nothing can be shortened.
