@@ -1,0 +1,382 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Text.RegularExpressions;
+using System.Threading;
+using AvSrvEngine;
+using AvSrvEngine.Util;
+using Helper.Proxy;
+using Microsoft.Win32;
+using SavapiNET;
+using Setup;
+using Xunit;
+using FileStatusData = AvSrvEngine.FileStatusData;
+using State = AvSrvEngine.SavapiHelper.SavapiState;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The service started as its program starts it, with a client subscribed through AvServiceProxy
+    /// and a second, unsubscribed channel for the calls the proxy does not make.
+    /// </summary>
+    public class ServiceJobsFixture : IDisposable
+    {
+        public readonly AvServiceEng Service;
+        public AvServiceProxy Proxy;
+        public IAvServiceEng Client;
+
+        public ServiceJobsFixture()
+        {
+            TestEnvironment.Install();
+            ShareThePool();
+            Service = ServiceFixture.Start();
+            Connect();
+        }
+
+        /// <summary>
+        /// Client and service share this process's thread pool, and under Mono each open WCF channel holds a pool
+        /// thread while it waits; with the pool's minimum at the core count, Mono's web requests then wait for a thread.
+        /// </summary>
+        public static void ShareThePool() => ThreadPool.SetMinThreads(32, 32);
+
+        // Apart from the constructor, so the install comes before the client's static initialisers.
+        void Connect()
+        {
+            Proxy = new AvServiceProxy();
+            Proxy.CreateChannel();
+            Client = new DuplexChannelFactory<IAvServiceEng>(new InstanceContext(new ServiceTests.Callback()), new NetTcpBinding(SecurityMode.None),
+                $"net.tcp://localhost:{AvServiceEng.HostPort}/{SavapiHelper.LabelNameNoSpace}").CreateChannel();
+            // The Security Center bridge's own log, as once it is loaded (loading it needs WMI and a key this machine lacks).
+            WscNotifier.OpenElamLog();
+        }
+
+        public void Dispose()
+        {
+            ((IClientChannel)Client).Abort();
+            Proxy.Dispose();
+            Service.Close();
+            ServiceFixture.Restartable();
+        }
+    }
+
+    public class ServiceJobsTests : IClassFixture<ServiceJobsFixture>
+    {
+        const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+        readonly AvServiceProxy proxy;
+        readonly IAvServiceEng client;
+
+        public ServiceJobsTests(ServiceJobsFixture fixture)
+        {
+            TestEnvironment.Install();
+            proxy = fixture.Proxy;
+            client = fixture.Client;
+        }
+
+        public static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 150 && !condition(); i++)
+                Thread.Sleep(100);
+            return condition();
+        }
+
+        public static string Log(int from = 0) => File.Exists(SavapiHelper.LogPath) ? File.ReadAllText(SavapiHelper.LogPath).Substring(from) : string.Empty;
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Points the brand's back-office and update links at port; PointLinksAt(8765) puts them back.
+        /// </summary>
+        public static void PointLinksAt(int port)
+        {
+            foreach (var link in new[] { "BackofficeLink", "DatebaseUpdateCheck" })
+            {
+                var property = typeof(LabelSetup).GetProperty(link);
+                property.SetValue(null, Regex.Replace((string)property.GetValue(null), @":\d+/", $":{port}/"));
+            }
+        }
+
+        /// <summary>
+        /// The back-office stand-in serving the definitions of updateDir, on a port of its own the links
+        /// point at, so it meets no other back office on the brand file's port.
+        /// </summary>
+        public static Process Serve(string updateDir)
+        {
+            var port = FreePort();
+            var script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/backoffice/server.py"));
+            var server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port} --update-dir \"{updateDir}\"") { UseShellExecute = false, RedirectStandardError = true });
+            PointLinksAt(port);
+            Assert.True(Eventually(() =>
+            {
+                try { using (new TcpClient("localhost", port)) return true; }
+                catch (SocketException) { return false; }
+            }));
+            return server;
+        }
+
+        ConcurrentQueue<State> States()
+        {
+            var states = new ConcurrentQueue<State>();
+            proxy.SavapiChangedState += states.Enqueue;
+            return states;
+        }
+
+        [Fact]
+        public void SetOptionsLoadsTheFileIntoTheScanner()
+        {
+            var path = Path.Combine(TestEnvironment.NewFolder(), "client.settings");
+            File.WriteAllText(path, "ArchiveMaxCount = 42\nHeuristicLevel = High\nScanMode = ALL\nScanAllFiles = False\nExtensions = COM|True:DOC|False\n");
+            proxy.SetOptions(path);
+            var options = SavapiHelper.Scanner.Options;
+            Assert.True(Eventually(() => options.ArchiveMaxCount == 42));
+            Assert.Equal(HeuristicDetectionLevels.High, options.HeuristicLevel);
+            Assert.Equal("ALL", options.ScanMode);
+            Assert.Equal(".COM", Savapi.onAccess.ExtensionsList);
+            proxy.SetOptions(SavapiHelper.SettingsPath);
+            Assert.True(Eventually(() => Savapi.onAccess.ExtensionsList == string.Empty));
+        }
+
+        [Fact]
+        public void ActiveProtectionDeniesAThreatWrittenReportsItAndTellsSecurityCenter()
+        {
+            var watched = TestEnvironment.NewFolder();
+            Environment.SetEnvironmentVariable("SAVAPI_STUB_WATCH", watched);
+            var engineLog = new ConcurrentQueue<string>();
+            EventHandler<LoggerEventArgs> onLog = (s, e) => engineLog.Enqueue(e.LogMessage);
+            Savapi.OnLoggerMessage += onLog;
+            var mark = Log().Length;
+            proxy.SetApEnable(false);
+            Assert.True(Eventually(() => !Savapi.IsOaAccessEnabled && Log(mark).Contains("AMSWSC_update_status state=1")));
+            proxy.SetApEnable(true);
+            Assert.True(Eventually(() => Savapi.IsOaAccessEnabled && Log(mark).Contains("AMSWSC_update_status state=0")));
+
+            var file = Path.Combine(watched, "eicar.com");
+            File.WriteAllText(file, Eicar);
+            Assert.True(Eventually(() => engineLog.Contains("Access denied: " + file)));
+            var reports = Path.Combine(AvServiceEng.Settings.TempDir, LabelSetup.LabelNameNoSpace);
+            Func<string> report = () => Directory.Exists(reports) ? Directory.GetFiles(reports).FirstOrDefault(r => FileStatusData.Deserialize(r)?.FileDetails.Name == file) : null;
+            Assert.True(Eventually(() => report() != null));
+            File.Delete(report());
+            Savapi.OnLoggerMessage -= onLog;
+        }
+
+        [Fact]
+        public void UpdateInstallsNewerDefinitionsAndReloadsIsNotNeededAgainAndFailsWithTheServerDown()
+        {
+            var served = TestEnvironment.NewFolder();
+            File.WriteAllText(Path.Combine(served, Updater.DefinitionsFile), "version 8.20.99.0\nsignature Eicar-Test-Signature virus " + Eicar + "\n");
+            var reloaded = new ManualResetEventSlim();
+            proxy.EngineReloaded += reloaded.Set;
+            var server = Serve(served);
+            try
+            {
+                var states = States();
+                client.UpdateDatabase();
+                Assert.True(reloaded.Wait(15000));
+                Assert.True(Eventually(() => states.LastOrDefault() == State.Started));
+                Assert.Equal(new[] { State.Updating, State.ReloadingEngine, State.Started }, states.Distinct().ToArray());
+                Assert.Equal(new Version(8, 20, 99, 0), AvServiceEng.Settings.VdfVersion);
+
+                states = States();
+                client.UpdateDatabase();
+                Assert.True(Eventually(() => states.LastOrDefault() == State.Started));
+                Assert.Equal(new[] { State.Updating, State.Started }, states.ToArray());
+
+                server.Kill();
+                server.WaitForExit();
+                states = States();
+                client.UpdateDatabase();
+                Assert.True(Eventually(() => states.Contains(State.UpdateError)));
+            }
+            finally
+            {
+                if (!server.HasExited)
+                    server.Kill();
+                PointLinksAt(8765);
+            }
+        }
+
+        [Fact]
+        public void AnUpdateAskedDuringAScanRunsAfterItAndCanBeCancelled()
+        {
+            var states = States();
+            var unanswered = new TcpListener(IPAddress.Loopback, 0);
+            unanswered.Start();
+            PointLinksAt(((IPEndPoint)unanswered.LocalEndpoint).Port);
+            try
+            {
+                client.SetStateToService(State.ScanStarted);
+                Assert.True(Eventually(() => proxy.GetAvSavapiState() == State.ScanStarted));
+                client.UpdateDatabase();
+                client.UpdateDatabase();
+                Assert.Equal(State.ScanStarted, proxy.GetAvSavapiState());
+                client.SetStateToService(State.ScanFinished);
+                Assert.True(Eventually(client.IsUpdateProgressActive));
+                client.CancelUpdate();
+                Assert.True(Eventually(() => states.Contains(State.UpdateError)));
+                Assert.False(client.IsUpdateProgressActive());
+                Assert.Single(states, s => s == State.Updating);
+            }
+            finally
+            {
+                unanswered.Stop();
+                PointLinksAt(8765);
+            }
+        }
+
+        [Fact]
+        public void WscExpirationSendsTheDaysLeftToSecurityCenter()
+        {
+            var mark = Log().Length;
+            using (var key = Registry.LocalMachine.CreateSubKey($@"Software\{LabelSetup.LabelNameNoSpace}"))
+            {
+                key.SetValue("defaultExp", DateTime.Now.AddDays(10).ToString("s"));
+                client.NotifyWscExpiration();
+                Assert.True(Eventually(() => Log(mark).Contains("AMSWSC_notify_expiration days=10")));
+                key.DeleteValue("defaultExp");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Jobs of a service with no client: its start with the licence expiry, its command watcher; and
+    /// the rules its options rest on.
+    /// </summary>
+    public class ServiceJobsWithoutClientTests
+    {
+        public ServiceJobsWithoutClientTests()
+        {
+            TestEnvironment.Install();
+            ServiceJobsFixture.ShareThePool();
+        }
+
+        static void StartAndClose()
+        {
+            ServiceFixture.Restartable();
+            var service = new AvServiceEng();
+            try
+            {
+                service.InitializeEngine(false);
+            }
+            finally
+            {
+                service.Close();
+                ServiceFixture.Restartable();
+            }
+        }
+
+        [Fact]
+        public void ExpiredDefinitionsAskForANewLicenceThatIsRefusedAndEndInErrorWhileADateToComeIsLogged()
+        {
+            var definitions = Path.Combine(SavapiTests.CreateEngineFolder(), Updater.DefinitionsFile);
+            File.AppendAllText(definitions, "expire 20200101\n");
+            var mark = ServiceJobsTests.Log().Length;
+            var server = ServiceJobsTests.Serve(TestEnvironment.NewFolder());
+            try
+            {
+                StartAndClose();
+            }
+            finally
+            {
+                server.Kill();
+                server.WaitForExit();
+                ServiceJobsTests.PointLinksAt(8765);
+            }
+            Assert.Contains("POST /backoffice", server.StandardError.ReadToEnd());
+            Assert.Contains("Current state: Error", ServiceJobsTests.Log(mark));
+
+            File.AppendAllText(definitions, "expire 20991231\n");
+            mark = ServiceJobsTests.Log().Length;
+            StartAndClose();
+            Assert.Contains("KeyExp: 2099-12-31", ServiceJobsTests.Log(mark));
+            Assert.DoesNotContain("Current state: Error", ServiceJobsTests.Log(mark));
+        }
+
+        [Fact]
+        public void CommandsReopenTheHostReloadTheEngineAndTellSecurityCenter()
+        {
+            var service = ServiceFixture.Start();
+            var written = new ConcurrentQueue<string>();
+            using (var watcher = new FileSystemWatcher(CommandWatcher.CommandFolder) { EnableRaisingEvents = true })
+                try
+                {
+                    watcher.Created += (s, e) => written.Enqueue(e.Name);
+                    AvServiceEng.CommMgr.Unsubscribe(); // clients of earlier services in this process are gone
+                    WscNotifier.OpenElamLog();
+                    var host = service.Host;
+                    CommandWatcher.CreateCommand("restart_host");
+                    Assert.True(Eventually(() => service.Host != host && service.Host?.State == CommunicationState.Opened));
+
+                    var mark = ServiceJobsTests.Log().Length;
+                    var state = Savapi.IsOaAccessEnabled ? 0 : 1;
+                    CommandWatcher.CreateCommand("reload_engine");
+                    Assert.True(Eventually(() => written.Contains("update_gui") && ServiceJobsTests.Log(mark).Contains($"AMSWSC_update_status state={state} ")));
+
+                    mark = ServiceJobsTests.Log().Length;
+                    CommandWatcher.CreateCommand("wscnotifyrenew");
+                    Assert.True(Eventually(() => ServiceJobsTests.Log(mark).Contains("AMSWSC_update_status state=1 up_to_date=1")));
+                }
+                finally
+                {
+                    service.Close();
+                    ServiceFixture.Restartable();
+                }
+        }
+
+        static bool Eventually(Func<bool> condition) => ServiceJobsTests.Eventually(condition);
+
+        [Fact]
+        public void ScannerOptionsReadTheirStoredTextOrFallBack()
+        {
+            foreach (var (text, level) in new[] { ("Disable", HeuristicDetectionLevels.Disable), ("Lazy", HeuristicDetectionLevels.Lazy),
+                ("Normal", HeuristicDetectionLevels.Normal), ("High", HeuristicDetectionLevels.High), ("LevelHigh", HeuristicDetectionLevels.Disable) })
+                Assert.Equal(level, new ScannerOptions("HeuristicLevel = " + text).HeuristicLevel);
+            foreach (var (text, type) in new[] { ("Quick", ScanTypes.Quick), ("Deep", ScanTypes.Deep), ("Custom", ScanTypes.Custom), ("Full", ScanTypes.Quick) })
+                Assert.Equal(type, new ScannerOptions("ScanType = " + text).ScanType);
+            foreach (var (text, action) in new[] { ("Quarantine", SavapiHelper.CleanAction.Quarantine), ("Delete", SavapiHelper.CleanAction.Delete),
+                ("None", SavapiHelper.CleanAction.Ignore), ("Recommended", SavapiHelper.CleanAction.Recommended), ("Disinfect", SavapiHelper.CleanAction.Quarantine) })
+                Assert.Equal(action, new ScannerOptions("CleanAction = " + text).CleanAction);
+
+            var updated = new DateTime(2030, 1, 2, 3, 4, 5);
+            var options = new ScannerOptions($"UpdateDate = {updated.ToBinary()}\nLastUpdateResult = 7\nTempDirAp = /tmp/ap\nExtensions = .EXE|True");
+            Assert.Equal(updated, options.UpdateDate);
+            Assert.Equal((UpdateResult)7, options.LastUpdateResult);
+            Assert.Equal("/tmp/ap", options.TempDir);
+            Assert.True(options.Extensions.Contains(".exe"));
+            Assert.False(options.ScanArchive);
+            Assert.Throws<ArgumentNullException>(() => options.VdfVersion);
+        }
+
+        [Fact]
+        public void SettingsSavedAreLoadedBackAndAddKeepsAValue()
+        {
+            var path = Path.Combine(TestEnvironment.NewFolder(), "x.settings");
+            Assert.Equal("FileNotFoundException", Assert.Throws<FileNotFoundException>(() => new Settings(path).Load()).Message);
+            var settings = new Settings(path);
+            ScannerOptions.LoadDefaults(settings);
+            settings.Add("ScanArchive", false);
+            settings.Set("DaysToKeepHistoryItems", 12);
+            var read = new Settings(path);
+            read.Load();
+            Assert.Equal(settings.Table, read.Table);
+            Assert.Equal("True", read.Get("ScanArchive"));
+        }
+
+        [Fact]
+        public void AllowedExtensionsAreTheCheckedOnesWithoutWildcards()
+        {
+            Assert.Equal(".EXE;.JS;.MD", new Extensions(".|True:EXE|True:DOC|False:.JS*|True:MD?|True").ToAllowedExtensionsString());
+        }
+    }
+}
