@@ -33,16 +33,9 @@ namespace Security.Tests
         public ServiceJobsFixture()
         {
             TestEnvironment.Install();
-            ShareThePool();
             Service = ServiceFixture.Start();
             Connect();
         }
-
-        /// <summary>
-        /// Client and service share this process's thread pool, and under Mono each open WCF channel holds a pool
-        /// thread while it waits; with the pool's minimum at the core count, Mono's web requests then wait for a thread.
-        /// </summary>
-        public static void ShareThePool() => ThreadPool.SetMinThreads(32, 32);
 
         // Apart from the constructor, so the install comes before the client's static initialisers.
         void Connect()
@@ -258,7 +251,6 @@ namespace Security.Tests
         public ServiceJobsWithoutClientTests()
         {
             TestEnvironment.Install();
-            ServiceJobsFixture.ShareThePool();
         }
 
         static void StartAndClose()

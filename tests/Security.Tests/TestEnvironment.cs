@@ -19,6 +19,10 @@ namespace Security.Tests
 
         static TestEnvironment()
         {
+            // Clients and services share this process's thread pool, and under Mono each open WCF channel
+            // holds a pool thread while it waits; with the pool's minimum at the core count, Mono's web
+            // requests then wait for a thread.
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
             Install();
         }
 
