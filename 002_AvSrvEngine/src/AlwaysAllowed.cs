@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
+using AvServiceEngine.Util;
 using Setup;
 
 namespace AvSrvEngine
@@ -56,15 +57,7 @@ namespace AvSrvEngine
 
         public bool EraseFromDisk(string path)
         {
-            try
-            {
-                File.Delete(path);
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            return path.SilentDelete();
         }
     }
 }

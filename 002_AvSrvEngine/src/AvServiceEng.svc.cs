@@ -31,7 +31,7 @@ using ErrorEventArgs = SavapiNET.ErrorEventArgs;
 namespace AvSrvEngine
 {
 	/// <summary>
-	/// Service that provides functions of AVIRA core engine. It inherits IAvServiceEng to enable NetTcp communication with guest process.
+	/// Service that provides functions of AVIRA core engine. It inherits IAvServiceEng to enable NamedPipe communication with guest process.
 	/// </summary>
 	[CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple)]
 	[ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = true, InstanceContextMode = InstanceContextMode.PerSession)]
