@@ -15,7 +15,6 @@ namespace Security.Tests
 {
     public class CleanTests : IClassFixture<ServiceFixture>
     {
-        const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
         readonly ServiceFixture fixture;
 
         public CleanTests(ServiceFixture fixture)
@@ -29,7 +28,7 @@ namespace Security.Tests
         static string[] NewFiles(params string[] names)
         {
             var folder = TestEnvironment.NewFolder();
-            return names.Select(n => { var p = Path.Combine(folder, n); File.WriteAllText(p, Eicar); return p; }).ToArray();
+            return names.Select(n => { var p = Path.Combine(folder, n); File.WriteAllText(p, TestEnvironment.Eicar); return p; }).ToArray();
         }
 
         static List<FileStatusData> Scan(string folder)

@@ -87,19 +87,12 @@ namespace Security.Tests
             TestEnvironment.Install();
         }
 
-        const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 
-        static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 150 && !condition(); i++)
-                Thread.Sleep(100);
-            return condition();
-        }
 
         static string NewEicar()
         {
             var file = Path.Combine(TestEnvironment.NewFolder(), "eicar.com");
-            File.WriteAllText(file, Eicar);
+            File.WriteAllText(file, TestEnvironment.Eicar);
             return file;
         }
 
@@ -137,8 +130,8 @@ namespace Security.Tests
             Assert.False(File.Exists(file));
 
             Global.Proxy.RestoreFromQuarantine(new[] { Quarantined(file).QuarantinePath });
-            Assert.True(Eventually(() => File.Exists(file)));
-            Assert.Equal(Eicar, File.ReadAllText(file));
+            Assert.True(TestEnvironment.Eventually(() => File.Exists(file)));
+            Assert.Equal(TestEnvironment.Eicar, File.ReadAllText(file));
         }
 
         [Fact]
@@ -155,11 +148,11 @@ namespace Security.Tests
             Assert.False(File.Exists(file));
 
             Global.Proxy.DeleteFromQuarantine(new[] { item.QuarantinePath });
-            Assert.True(Eventually(() => Quarantined(file) == null));
+            Assert.True(TestEnvironment.Eventually(() => Quarantined(file) == null));
             var history = new History(Global.Settings.HistoryDirectory).LoadFiles().Select(h => h.FilePath).ToList();
             Assert.NotEmpty(history);
             Global.Proxy.DeleteFromHistory(history);
-            Assert.True(Eventually(() => history.All(h => !File.Exists(h))));
+            Assert.True(TestEnvironment.Eventually(() => history.All(h => !File.Exists(h))));
         }
 
         [Fact]
@@ -178,21 +171,21 @@ namespace Security.Tests
         public void StateIsSetAndReadAndAbortScanReportsAborted()
         {
             Global.Proxy.SetState(SavapiHelper.SavapiState.Busy);
-            Assert.True(Eventually(() => Global.Proxy.GetAvSavapiState() == SavapiHelper.SavapiState.Busy));
+            Assert.True(TestEnvironment.Eventually(() => Global.Proxy.GetAvSavapiState() == SavapiHelper.SavapiState.Busy));
             Global.Proxy.SetState(SavapiHelper.SavapiState.Started);
             Global.Proxy.AbortScan();
-            Assert.True(Eventually(() => Global.Proxy.AvState == SavapiHelper.SavapiState.ScanAborted));
+            Assert.True(TestEnvironment.Eventually(() => Global.Proxy.AvState == SavapiHelper.SavapiState.ScanAborted));
         }
 
         [Fact]
         public void ActiveProtectionAndUpdateResultReachTheService()
         {
             Global.Proxy.SetApEnable(false);
-            Assert.True(Eventually(() => !Savapi.IsOaAccessEnabled));
+            Assert.True(TestEnvironment.Eventually(() => !Savapi.IsOaAccessEnabled));
             Global.Proxy.SetApEnable(true);
-            Assert.True(Eventually(() => Savapi.IsOaAccessEnabled));
+            Assert.True(TestEnvironment.Eventually(() => Savapi.IsOaAccessEnabled));
             Global.Proxy.NotifyServiceUpdateResult(true);
-            Assert.True(Eventually(() => WscNotifier.UpdateAvailable));
+            Assert.True(TestEnvironment.Eventually(() => WscNotifier.UpdateAvailable));
         }
 
         [Fact]
@@ -210,7 +203,7 @@ namespace Security.Tests
             var states = new List<SavapiHelper.SavapiState>();
             Global.Proxy.SavapiChangedState += states.Add;
             Global.Proxy.ReloadEngine();
-            Assert.True(Eventually(() => states.Contains(SavapiHelper.SavapiState.ReloadEngineEnded) || states.Contains(SavapiHelper.SavapiState.Started)));
+            Assert.True(TestEnvironment.Eventually(() => states.Contains(SavapiHelper.SavapiState.ReloadEngineEnded) || states.Contains(SavapiHelper.SavapiState.Started)));
             Global.Proxy.CancelUpdate();
             Assert.False(Global.Proxy.IsUpdateActive);
         }
@@ -365,9 +358,9 @@ namespace Security.Tests
         {
             Registry.CurrentUser.DeleteSubKeyTree($@"Software\{LabelSetup.LabelNameNoSpace}", false);
             Global.Proxy.SetApEnable(true);
-            Assert.True(Eventually(() => Savapi.IsOaAccessEnabled));
+            Assert.True(TestEnvironment.Eventually(() => Savapi.IsOaAccessEnabled));
             Assert.True(Global.TrialExpired);
-            Assert.True(Eventually(() => !Savapi.IsOaAccessEnabled));
+            Assert.True(TestEnvironment.Eventually(() => !Savapi.IsOaAccessEnabled));
             Registry.SetValue(Helper.Helper.UserKey, "FirstRun", DateTime.Now.ToBinary().ToString());
             Registry.SetValue(Helper.Helper.UserKey, "LastRun", DateTime.Now.AddDays(1).ToBinary().ToString());
             Assert.True(Global.TrialExpired);

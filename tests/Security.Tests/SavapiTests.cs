@@ -12,7 +12,6 @@ namespace Security.Tests
     /// </summary>
     public class SavapiTests : IDisposable
     {
-        const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
         readonly string engine = CreateEngineFolder();
 
         /// <summary>
@@ -41,7 +40,7 @@ namespace Security.Tests
             return path;
         }
 
-        void SetDefinitions(string lines) => WriteFile(engine, Updater.DefinitionsFile, lines + "\nsignature Eicar-Test-Signature virus " + Eicar + "\n");
+        void SetDefinitions(string lines) => WriteFile(engine, Updater.DefinitionsFile, lines + "\nsignature Eicar-Test-Signature virus " + TestEnvironment.Eicar + "\n");
 
         static List<FileStatusData> Reports(Scanner scanner)
         {
@@ -70,7 +69,7 @@ namespace Security.Tests
             using (var scanner = Savapi.CreateScanner())
             {
                 var reports = Reports(scanner);
-                Assert.Equal(Status.Success, scanner.ScanFile(WriteFile(folder, "eicar.com", Eicar)));
+                Assert.Equal(Status.Success, scanner.ScanFile(WriteFile(folder, "eicar.com", TestEnvironment.Eicar)));
                 Assert.Equal(Status.Success, scanner.ScanFile(WriteFile(folder, "clean.txt", "hello")));
                 Assert.Equal(Status.FileNotFound, scanner.ScanFile(Path.Combine(folder, "missing")));
                 Assert.Equal(ScanStatus.Infected, reports[0].ScanAnswer);
@@ -86,7 +85,7 @@ namespace Security.Tests
             Savapi.Initialize(1);
             var folder = TestEnvironment.NewFolder();
             WriteFile(folder, "a.txt", "a");
-            WriteFile(Directory.CreateDirectory(Path.Combine(folder, "sub")).FullName, "b.txt", Eicar);
+            WriteFile(Directory.CreateDirectory(Path.Combine(folder, "sub")).FullName, "b.txt", TestEnvironment.Eicar);
             WriteFile(folder, "c.doc", "c");
             using (var scanner = Savapi.CreateScanner())
             {
@@ -154,7 +153,7 @@ namespace Security.Tests
                 Savapi.OnAccessStartScan();
                 Assert.True(Savapi.IsOaAccessEnabled);
                 WriteFile(watched, "clean.txt", "hello");
-                WriteFile(watched, "eicar.com", Eicar);
+                WriteFile(watched, "eicar.com", TestEnvironment.Eicar);
                 Assert.True(denied.Wait(5000));
                 Savapi.OnAccessStopScan();
                 Assert.False(Savapi.IsOaAccessEnabled);

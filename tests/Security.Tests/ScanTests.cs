@@ -23,7 +23,6 @@ namespace Security.Tests
     /// </summary>
     public class ScanTests : IClassFixture<ServiceFixture>, IDisposable
     {
-        const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
         readonly IAvServiceEng channel;
         readonly ConcurrentQueue<State> states = new ConcurrentQueue<State>();
         readonly ConcurrentQueue<PreScanFileData> preScans = new ConcurrentQueue<PreScanFileData>();
@@ -44,7 +43,7 @@ namespace Security.Tests
         static string Folder(int clean)
         {
             var folder = TestEnvironment.NewFolder();
-            File.WriteAllText(Path.Combine(folder, "eicar.com"), Eicar);
+            File.WriteAllText(Path.Combine(folder, "eicar.com"), TestEnvironment.Eicar);
             for (int i = 0; i < clean; i++)
                 File.WriteAllText(Path.Combine(folder, $"clean{i}.txt"), "clean " + i);
             return folder;

@@ -59,7 +59,6 @@ namespace Security.Tests
 
     public class ServiceJobsTests : IClassFixture<ServiceJobsFixture>
     {
-        const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
         readonly AvServiceProxy proxy;
         readonly IAvServiceEng client;
 
@@ -70,12 +69,6 @@ namespace Security.Tests
             client = fixture.Client;
         }
 
-        public static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 150 && !condition(); i++)
-                Thread.Sleep(100);
-            return condition();
-        }
 
         public static string Log(int from = 0) => File.Exists(SavapiHelper.LogPath) ? File.ReadAllText(SavapiHelper.LogPath).Substring(from) : string.Empty;
 
@@ -110,7 +103,7 @@ namespace Security.Tests
             var script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/backoffice/server.py"));
             var server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port} --update-dir \"{updateDir}\"") { UseShellExecute = false, RedirectStandardError = true });
             PointLinksAt(port);
-            Assert.True(Eventually(() =>
+            Assert.True(TestEnvironment.Eventually(() =>
             {
                 try { using (new TcpClient("localhost", port)) return true; }
                 catch (SocketException) { return false; }
@@ -132,12 +125,12 @@ namespace Security.Tests
             File.WriteAllText(path, "ArchiveMaxCount = 42\nHeuristicLevel = High\nScanMode = ALL\nScanAllFiles = False\nExtensions = COM|True:DOC|False\n");
             proxy.SetOptions(path);
             var options = SavapiHelper.Scanner.Options;
-            Assert.True(Eventually(() => options.ArchiveMaxCount == 42));
+            Assert.True(TestEnvironment.Eventually(() => options.ArchiveMaxCount == 42));
             Assert.Equal(HeuristicDetectionLevels.High, options.HeuristicLevel);
             Assert.Equal("ALL", options.ScanMode);
             Assert.Equal(".COM", Savapi.onAccess.ExtensionsList);
             proxy.SetOptions(SavapiHelper.SettingsPath);
-            Assert.True(Eventually(() => Savapi.onAccess.ExtensionsList == string.Empty));
+            Assert.True(TestEnvironment.Eventually(() => Savapi.onAccess.ExtensionsList == string.Empty));
         }
 
         [Fact]
@@ -150,16 +143,16 @@ namespace Security.Tests
             Savapi.OnLoggerMessage += onLog;
             var mark = Log().Length;
             proxy.SetApEnable(false);
-            Assert.True(Eventually(() => !Savapi.IsOaAccessEnabled && Log(mark).Contains("AMSWSC_update_status state=1")));
+            Assert.True(TestEnvironment.Eventually(() => !Savapi.IsOaAccessEnabled && Log(mark).Contains("AMSWSC_update_status state=1")));
             proxy.SetApEnable(true);
-            Assert.True(Eventually(() => Savapi.IsOaAccessEnabled && Log(mark).Contains("AMSWSC_update_status state=0")));
+            Assert.True(TestEnvironment.Eventually(() => Savapi.IsOaAccessEnabled && Log(mark).Contains("AMSWSC_update_status state=0")));
 
             var file = Path.Combine(watched, "eicar.com");
-            File.WriteAllText(file, Eicar);
-            Assert.True(Eventually(() => engineLog.Contains("Access denied: " + file)));
+            File.WriteAllText(file, TestEnvironment.Eicar);
+            Assert.True(TestEnvironment.Eventually(() => engineLog.Contains("Access denied: " + file)));
             var reports = Path.Combine(AvServiceEng.Settings.TempDir, LabelSetup.LabelNameNoSpace);
             Func<string> report = () => Directory.Exists(reports) ? Directory.GetFiles(reports).FirstOrDefault(r => FileStatusData.Deserialize(r)?.FileDetails.Name == file) : null;
-            Assert.True(Eventually(() => report() != null));
+            Assert.True(TestEnvironment.Eventually(() => report() != null));
             File.Delete(report());
             Savapi.OnLoggerMessage -= onLog;
         }
@@ -168,7 +161,7 @@ namespace Security.Tests
         public void UpdateInstallsNewerDefinitionsAndReloadsIsNotNeededAgainAndFailsWithTheServerDown()
         {
             var served = TestEnvironment.NewFolder();
-            File.WriteAllText(Path.Combine(served, Updater.DefinitionsFile), "version 8.20.99.0\nsignature Eicar-Test-Signature virus " + Eicar + "\n");
+            File.WriteAllText(Path.Combine(served, Updater.DefinitionsFile), "version 8.20.99.0\nsignature Eicar-Test-Signature virus " + TestEnvironment.Eicar + "\n");
             var reloaded = new ManualResetEventSlim();
             proxy.EngineReloaded += reloaded.Set;
             var server = Serve(served);
@@ -177,20 +170,20 @@ namespace Security.Tests
                 var states = States();
                 client.UpdateDatabase();
                 Assert.True(reloaded.Wait(15000));
-                Assert.True(Eventually(() => states.LastOrDefault() == State.Started));
+                Assert.True(TestEnvironment.Eventually(() => states.LastOrDefault() == State.Started));
                 Assert.Equal(new[] { State.Updating, State.ReloadingEngine, State.Started }, states.Distinct().ToArray());
                 Assert.Equal(new Version(8, 20, 99, 0), AvServiceEng.Settings.VdfVersion);
 
                 states = States();
                 client.UpdateDatabase();
-                Assert.True(Eventually(() => states.LastOrDefault() == State.Started));
+                Assert.True(TestEnvironment.Eventually(() => states.LastOrDefault() == State.Started));
                 Assert.Equal(new[] { State.Updating, State.Started }, states.ToArray());
 
                 server.Kill();
                 server.WaitForExit();
                 states = States();
                 client.UpdateDatabase();
-                Assert.True(Eventually(() => states.Contains(State.UpdateError)));
+                Assert.True(TestEnvironment.Eventually(() => states.Contains(State.UpdateError)));
             }
             finally
             {
@@ -210,14 +203,14 @@ namespace Security.Tests
             try
             {
                 client.SetStateToService(State.ScanStarted);
-                Assert.True(Eventually(() => proxy.GetAvSavapiState() == State.ScanStarted));
+                Assert.True(TestEnvironment.Eventually(() => proxy.GetAvSavapiState() == State.ScanStarted));
                 client.UpdateDatabase();
                 client.UpdateDatabase();
                 Assert.Equal(State.ScanStarted, proxy.GetAvSavapiState());
                 client.SetStateToService(State.ScanFinished);
-                Assert.True(Eventually(client.IsUpdateProgressActive));
+                Assert.True(TestEnvironment.Eventually(client.IsUpdateProgressActive));
                 client.CancelUpdate();
-                Assert.True(Eventually(() => states.Contains(State.UpdateError)));
+                Assert.True(TestEnvironment.Eventually(() => states.Contains(State.UpdateError)));
                 Assert.False(client.IsUpdateProgressActive());
                 Assert.Single(states, s => s == State.Updating);
             }
@@ -236,7 +229,7 @@ namespace Security.Tests
             {
                 key.SetValue("defaultExp", DateTime.Now.AddDays(10).ToString("s"));
                 client.NotifyWscExpiration();
-                Assert.True(Eventually(() => Log(mark).Contains("AMSWSC_notify_expiration days=10")));
+                Assert.True(TestEnvironment.Eventually(() => Log(mark).Contains("AMSWSC_notify_expiration days=10")));
                 key.DeleteValue("defaultExp");
             }
         }
@@ -308,16 +301,16 @@ namespace Security.Tests
                     WscNotifier.OpenElamLog();
                     var host = service.Host;
                     CommandWatcher.CreateCommand("restart_host");
-                    Assert.True(Eventually(() => service.Host != host && service.Host?.State == CommunicationState.Opened));
+                    Assert.True(TestEnvironment.Eventually(() => service.Host != host && service.Host?.State == CommunicationState.Opened));
 
                     var mark = ServiceJobsTests.Log().Length;
                     var state = Savapi.IsOaAccessEnabled ? 0 : 1;
                     CommandWatcher.CreateCommand("reload_engine");
-                    Assert.True(Eventually(() => written.Contains("update_gui") && ServiceJobsTests.Log(mark).Contains($"AMSWSC_update_status state={state} ")));
+                    Assert.True(TestEnvironment.Eventually(() => written.Contains("update_gui") && ServiceJobsTests.Log(mark).Contains($"AMSWSC_update_status state={state} ")));
 
                     mark = ServiceJobsTests.Log().Length;
                     CommandWatcher.CreateCommand("wscnotifyrenew");
-                    Assert.True(Eventually(() => ServiceJobsTests.Log(mark).Contains("AMSWSC_update_status state=1 up_to_date=1")));
+                    Assert.True(TestEnvironment.Eventually(() => ServiceJobsTests.Log(mark).Contains("AMSWSC_update_status state=1 up_to_date=1")));
                 }
                 finally
                 {
@@ -326,7 +319,6 @@ namespace Security.Tests
                 }
         }
 
-        static bool Eventually(Func<bool> condition) => ServiceJobsTests.Eventually(condition);
 
         [Fact]
         public void ScannerOptionsReadTheirStoredTextOrFallBack()

@@ -38,6 +38,15 @@ namespace Security.Tests
             }
         }
 
+        public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+
+        public static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 150 && !condition(); i++)
+                System.Threading.Thread.Sleep(100);
+            return condition();
+        }
+
         public static string NewFolder()
         {
             var folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
