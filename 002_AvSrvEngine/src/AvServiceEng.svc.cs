@@ -38,7 +38,7 @@ namespace AvSrvEngine
     public class AvServiceEng : IAvServiceEng
     {
         public static int HostPort = 8766;
-        public ServiceHost Host;
+        public static ServiceHost Host;
 	    private int _scannerInstanceCount = 1;
 		#region private properties
 
@@ -152,7 +152,7 @@ namespace AvSrvEngine
 
         private int _count = 0;
 
-        private AvStates _avStates;
+        private static AvStates _avStates;
 
         public static volatile bool EngineInitialized;
 
@@ -1994,7 +1994,7 @@ namespace AvSrvEngine
             }
         }
 
-        // Also held around each request-reply callback: Mono's duplex channel hands a reply to whichever call waits.
+        // Also held around the request-reply callbacks OnAvPreScan and OnAvReportFileStatusData: Mono's duplex channel hands a reply to whichever call waits.
         private object lockReport = new object();
 
         private void OnScannerReportFileStatusData(object sender, FileStatusEventArgs e)
@@ -2081,7 +2081,7 @@ namespace AvSrvEngine
             }
         }
 
-        public bool SettingsLoaded { get; set; }
+        public bool SettingsLoaded { get { return _avStates != null && _avStates.OptionsLoaded; } }
 
         public void GetSettingsLoaded()
         {

@@ -33,7 +33,10 @@ namespace AvSrvEngine
         /// Active Protection scan
         /// </summary>
         ActiveProtection = 4,
-        QuickScan = Quick, FullScan = Deep, CustomScan = Custom, Invalid = Unknown,
+        QuickScan = Quick,
+        FullScan = Deep,
+        CustomScan = Custom,
+        Invalid = Unknown,
     }
 
     /// <summary>

@@ -7,7 +7,8 @@ namespace AvSrvEngine
     {
         /// <summary>
         /// The service: initialises the engine, opens the host and runs until interrupted (SIGINT,
-        /// Ctrl+C). The first argument is passed to Connect (wscenable, wscdisable).
+        /// Ctrl+C) or until a client's ShutDown has closed it. The first argument is passed to
+        /// Connect (wscenable, wscdisable).
         /// </summary>
         public static void Main(string[] args)
         {
@@ -22,7 +23,10 @@ namespace AvSrvEngine
                 e.Cancel = true;
                 stop.Set();
             };
-            stop.WaitOne();
+            // A client's ShutDown closes the host and drops it; restart_host replaces it.
+            while (!stop.WaitOne(500) && AvServiceEng.Host != null)
+            {
+            }
             service.Close();
         }
     }

@@ -85,7 +85,11 @@ namespace AvSrvEngine
             Delete = 2,
             Ignore = 3,
             Error = 4,
-            DisplayInTaskbar, AccessDenied, Unknown, QuarantineItem = Quarantine, DeleteItem = Delete
+            DisplayInTaskbar,
+            AccessDenied,
+            Unknown,
+            QuarantineItem = Quarantine,
+            DeleteItem = Delete
         }
         public enum SavapiState
         {
@@ -101,7 +105,15 @@ namespace AvSrvEngine
             ReloadEngineEnded,
             UpdateError,
             ScanAborted,
-            Ready, Closed, Busy, PreLoad, WasMadeInformAtBoot, AltAceInformAtBoot, AceInformAtBoot, Scanning = ScanStarted, UpdateFailed = UpdateError,
+            Ready,
+            Closed,
+            Busy,
+            PreLoad,
+            WasMadeInformAtBoot,
+            AltAceInformAtBoot,
+            AceInformAtBoot,
+            Scanning = ScanStarted,
+            UpdateFailed = UpdateError,
         }
 
         /// <summary>

@@ -68,9 +68,6 @@ namespace SavapiNET
         internal static extern Status SAVAPI_OA_set(Options option, string value);
 
         [DllImport(SavapiLibrary, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern Status SAVAPI_OA_get(Options option, StringBuilder buffer, int size);
-
-        [DllImport(SavapiLibrary, CallingConvention = CallingConvention.Cdecl)]
         internal static extern Status SAVAPI_create_instance(out nint savapi_fd);
 
         [DllImport(SavapiLibrary, CallingConvention = CallingConvention.Cdecl)]

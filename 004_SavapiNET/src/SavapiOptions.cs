@@ -41,13 +41,13 @@ namespace SavapiNET
         private void SetBool(Options option, bool value) { SavapiSetString(option, FromBool(value)); }
 
         /// <summary>
-        /// The engine gives dates as yyyyMMdd; none means no expiry
+        /// The engine gives dates as yyyyMMdd; none means no licence, not one that never expires
         /// </summary>
         private DateTime GetDate(Options option)
         {
             DateTime date;
             return DateTime.TryParseExact(SavapiGetString(option), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
-                ? date : DateTime.MaxValue;
+                ? date : DateTime.MinValue;
         }
 
         public bool ScanArchive { get { return GetBool(Options.SAVAPI_OPTION_ARCHIVE_SCAN); } set { SetBool(Options.SAVAPI_OPTION_ARCHIVE_SCAN, value); } }

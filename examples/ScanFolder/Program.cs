@@ -9,6 +9,7 @@ namespace ScanFolder
     /// <summary>
     /// The client library's example: connects to the running service, scans the folder given on
     /// the command line, prints each finding as it is reported, then quarantines the findings.
+    /// A scan that ends in state Error (an engine with no licence) ends it too.
     /// </summary>
     class Program
     {
@@ -22,6 +23,7 @@ namespace ScanFolder
             }
 
             var scanFinished = new ManualResetEvent(false);
+            var endState = SavapiHelper.SavapiState.ScanFinished;
             var cleanCompleted = new ManualResetEvent(false);
             Global.Proxy.ReportFileStatusData += data =>
             {
@@ -32,13 +34,22 @@ namespace ScanFolder
             };
             Global.Proxy.SavapiChangedState += state =>
             {
-                if (state == SavapiHelper.SavapiState.ScanFinished)
+                if (state == SavapiHelper.SavapiState.ScanFinished || state == SavapiHelper.SavapiState.Error)
+                {
+                    endState = state;
                     scanFinished.Set();
+                }
             };
             Global.Proxy.CleanCompleted += file => cleanCompleted.Set();
 
             Global.Proxy.Scan(new ScanType { Folders = { Path.GetFullPath(args[0]) }, ScanToPerform = ScanTypes.CustomScan }, RunTypes.Manual);
             scanFinished.WaitOne();
+            if (endState == SavapiHelper.SavapiState.Error)
+            {
+                Console.WriteLine("Scan ended in state {0}.", endState);
+                Global.Proxy.Dispose();
+                return 1;
+            }
             Console.WriteLine("Scan finished: {0} finding(s).", Global.Proxy.FoundIssues.Count);
 
             if (Global.Proxy.FoundIssues.Count > 0)

@@ -77,7 +77,7 @@ class Handler(BaseHTTPRequestHandler):
 
 parser = argparse.ArgumentParser(description=__doc__)
 parser.add_argument("port", nargs="?", type=int, default=8765)
-parser.add_argument("--update-dir", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "update"))
+parser.add_argument("--update-dir", default=os.path.join(os.path.dirname(os.path.dirname(os.path.abspath(__file__))), "savapi"))  # the engine stand-in's definitions
 parser.add_argument("--stats", default=os.path.join(tempfile.gettempdir(), "backoffice-stats.log"))
 args = parser.parse_args()
 ThreadingHTTPServer(("localhost", args.port), Handler).serve_forever()

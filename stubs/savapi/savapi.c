@@ -3,8 +3,11 @@
  * SavapiNET.csproj into libsavapi.so; SavapiNET.dll.config maps "savapi.dll" to it.
  *   Definitions: definitions.vdf in the VDF folder, read at initialise and at reload, one entry a line:
  *     version <a.b.c.d>                 the VDF version
- *     expire <yyyyMMdd>                 optional; initialising answers Expired once that date has passed
- *     signature <name> <type> <text>    a file holding <text> is Infected with <name>
+ *     signature <name> <type> <hex>     a file holding the bytes <hex> (in hexadecimal, so this file
+ *                                       does not hold them) is Infected with <name>
+ *   Licence: the key file of the init data, a text file whose line "expire yyyyMMdd" is the licence's
+ *   end. With no key file, no such line or that date passed, initialising answers Expired; the expiry
+ *   option gives that date.
  *   A scan reads the bytes of a file (or of each file under a directory) and reports through the
  *   instance's callback: pre-scan, then file status (Clean, Infected or Error).
  *   Options are stored per instance and returned; the read-only ones come from the definitions.
@@ -12,7 +15,7 @@
  *   files written in the folders listed in the environment variable SAVAPI_STUB_WATCH (separated by
  *   ':') are scanned through them, with the on-access result asked after the verdict and the file then
  *   reported NoScanNecessary, which ends its sequence.
- * No key file is read or made.
+ * No key file is made.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
@@ -56,12 +59,12 @@ typedef int (*scan_callback)(int event, const char *name, int type, unsigned lev
                              const char *malware_name, const char *malware_type, const char *message);
 
 struct signature { char *name, *type, *text; size_t len; };
-struct definitions { int version[4]; char expire[16]; struct signature *sigs; int count; size_t maxlen; };
+struct definitions { int version[4]; struct signature *sigs; int count; size_t maxlen; };
 struct instance { char *opt[OPT_READ_ONLY]; scan_callback callback; volatile int abort, scanning; };
 
 static pthread_rwlock_t defs_lock = PTHREAD_RWLOCK_INITIALIZER;
 static struct definitions *defs; /* NULL while not initialised */
-static char vdf_dir[4096], names_file[4096];
+static char vdf_dir[4096], names_file[4096], key_expire[16];
 static log_callback logger;
 static int log_level, log_user, apc_initialized;
 
@@ -131,25 +134,20 @@ static int load_definitions(const char *dir, struct definitions **out)
         line[strcspn(line, "\r\n")] = 0;
         if (sscanf(line, "version %d.%d.%d.%d", &d->version[0], &d->version[1], &d->version[2], &d->version[3]) == 4)
             continue;
-        if (sscanf(line, "expire %15s", d->expire) == 1)
-            continue;
         if (sscanf(line, "signature %255s %255s %n", name, type, &n) == 2 && line[n])
         {
             struct signature *s;
+            size_t i;
             d->sigs = realloc(d->sigs, (d->count + 1) * sizeof *d->sigs);
             s = &d->sigs[d->count++];
-            s->name = strdup(name), s->type = strdup(type), s->text = strdup(line + n), s->len = strlen(line + n);
+            s->name = strdup(name), s->type = strdup(type), s->len = strlen(line + n) / 2, s->text = malloc(s->len);
+            for (i = 0; i < s->len; i++)
+                sscanf(line + n + 2 * i, "%2hhx", (unsigned char *)&s->text[i]);
             if (s->len > d->maxlen)
                 d->maxlen = s->len;
         }
     }
     fclose(f);
-    if (*d->expire && atoi(d->expire) < today())
-    {
-        logf_(LOG_ERROR, "Definitions expired on %s", d->expire);
-        free_definitions(d);
-        return EXPIRED;
-    }
     logf_(LOG_INFO, "Definitions %d.%d.%d.%d loaded: %d signatures", d->version[0], d->version[1], d->version[2], d->version[3], d->count);
     *out = d;
     return SUCCESS;
@@ -191,10 +189,34 @@ int SAVAPI_engine_versions_get(SAVAPI_version *engine, SAVAPI_version *pack, SAV
     return SUCCESS;
 }
 
+/* The licence: the key file's line "expire yyyyMMdd"; none, or a date passed, is no licence. */
+static int read_key(const char *file)
+{
+    char path[4096], line[256];
+    FILE *f;
+    unix_path(path, sizeof path, file);
+    *key_expire = 0;
+    if ((f = fopen(path, "r")))
+    {
+        while (fgets(line, sizeof line, f) && sscanf(line, "expire %15s", key_expire) != 1)
+            ;
+        fclose(f);
+    }
+    if (!*key_expire || atoi(key_expire) < today())
+    {
+        logf_(LOG_ERROR, "No valid licence in %s", path);
+        return EXPIRED;
+    }
+    return SUCCESS;
+}
+
 int SAVAPI_initialize(GLOBAL_INIT *p)
 {
+    int status;
     if (defs)
         return ALREADY_INITIALIZED;
+    if ((status = read_key(p->key_file)) != SUCCESS)
+        return status;
     return reload(p->vdf_dir);
 }
 
@@ -298,7 +320,7 @@ static int get_option(char **store, int option, char *buffer, int size)
         else if (option == OPT_VDF_SIGNATURES)
             snprintf(value, sizeof value, "%d", defs->count);
         else if (option == OPT_EXPIRE)
-            snprintf(value, sizeof value, "%s", defs->expire);
+            snprintf(value, sizeof value, "%s", key_expire);
         else
             snprintf(value, sizeof value, "%s", names_file);
         pthread_rwlock_unlock(&defs_lock);
@@ -320,11 +342,6 @@ int SAVAPI_get(struct instance *in, int option, char *buffer, int size)
 int SAVAPI_OA_set(int option, const char *value)
 {
     return set_option(oa_opt, option, value);
-}
-
-int SAVAPI_OA_get(int option, char *buffer, int size)
-{
-    return get_option(oa_opt, option, buffer, size);
 }
 
 /* ---- instances and scans ---- */

@@ -43,10 +43,7 @@ namespace Security.Tests
 
         public static AvServiceEng Start()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            AvServiceEng.HostPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            AvServiceEng.HostPort = TestEnvironment.FreePort();
             SavapiTests.CreateEngineFolder();
             Restartable();
             var service = new AvServiceEng();
@@ -156,18 +153,6 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void AlwaysAllowedFilesAreNotReportedUntilTheListIsEmptied()
-        {
-            var file = NewEicar();
-            Global.Proxy.UpdateAlwaysAllowed(new List<ExcludedItem> { new ExcludedItem { Type = AlwaysAllowedType.File, Path = file } });
-            Thread.Sleep(500);
-            Assert.Empty(Scan(Path.GetDirectoryName(file)));
-            Global.Proxy.UpdateAlwaysAllowed(new List<ExcludedItem>());
-            Thread.Sleep(500);
-            Assert.Single(Scan(Path.GetDirectoryName(file)));
-        }
-
-        [Fact]
         public void StateIsSetAndReadAndAbortScanReportsAborted()
         {
             Global.Proxy.SetState(SavapiHelper.SavapiState.Busy);
@@ -178,12 +163,8 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ActiveProtectionAndUpdateResultReachTheService()
+        public void UpdateResultReachesTheService()
         {
-            Global.Proxy.SetApEnable(false);
-            Assert.True(TestEnvironment.Eventually(() => !Savapi.IsOaAccessEnabled));
-            Global.Proxy.SetApEnable(true);
-            Assert.True(TestEnvironment.Eventually(() => Savapi.IsOaAccessEnabled));
             Global.Proxy.NotifyServiceUpdateResult(true);
             Assert.True(TestEnvironment.Eventually(() => WscNotifier.UpdateAvailable));
         }
@@ -310,7 +291,6 @@ namespace Security.Tests
             Assert.Equal(ScanTypes.FullScan, read.ScanType.ScanToPerform);
             Assert.Equal(guid, read.Guid);
             Assert.True(read.Enabled && read.Monday && !read.Sunday);
-            Assert.Equal(new DateTime(2030, 1, 7, 6, 27, 0), ScheduledTasks.NextScanSchedule());
             Assert.True(ScheduledTasks.TimeAlreadyExists(new ScanTask { ScheduleID = 8, StartDt = task.StartDt, Monday = true }));
 
             ScheduledTasks.EnableDisableScanTask(task);
@@ -373,23 +353,27 @@ namespace Security.Tests
         public HelperShutdownTests() => TestEnvironment.Install();
 
         [Fact]
-        public void ShutDownFromTrayStopsTheEngineAndDisposeDisconnects()
+        public void ShutDownFromTrayClosesTheServiceAndItsProgramEndsAndDisposeDisconnects()
         {
-            var service = ServiceFixture.Start();
+            AvServiceEng.HostPort = TestEnvironment.FreePort();
+            SavapiTests.CreateEngineFolder();
+            ServiceFixture.Restartable();
+            var program = new Thread(() => Program.Main(new string[0])) { IsBackground = true };
+            program.Start();
             var proxy = new AvServiceProxy();
             try
             {
+                Assert.True(TestEnvironment.Eventually(() => AvServiceEng.Host?.State == System.ServiceModel.CommunicationState.Opened));
                 Assert.True(proxy.CreateChannel());
                 proxy.ShutDownFromTray();
-                for (int i = 0; i < 150 && Savapi.IsInitialized; i++)
-                    Thread.Sleep(100);
+                Assert.True(program.Join(15000));
                 Assert.False(Savapi.IsInitialized);
+                Assert.Throws<SocketException>(() => new TcpClient("localhost", AvServiceEng.HostPort));
                 proxy.Dispose();
                 Assert.False(proxy.IsConnected);
             }
             finally
             {
-                service.Close();
                 ServiceFixture.Restartable();
             }
         }

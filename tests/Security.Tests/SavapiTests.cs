@@ -16,15 +16,30 @@ namespace Security.Tests
 
         /// <summary>
         /// An engine folder as an installer leaves it: the engine library and its definitions, taken
-        /// from the test output, and Savapi pointed at it.
+        /// from the test output, and Savapi pointed at it; licensed until KeyExpiry.
         /// </summary>
         public static string CreateEngineFolder()
         {
             var folder = TestEnvironment.NewFolder();
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libsavapi.so"), Path.Combine(folder, "savapi.dll"));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Updater.DefinitionsFile), Path.Combine(folder, Updater.DefinitionsFile));
+            WriteKey(folder, KeyExpiry);
             Savapi.SavapiSdkBinPath = folder;
             return folder;
+        }
+
+        public const string KeyExpiry = "20991231";
+
+        /// <summary>
+        /// The engine's licence key file; a null date removes it.
+        /// </summary>
+        public static void WriteKey(string folder, string expire)
+        {
+            var key = Path.Combine(folder, "HBEDV.KEY");
+            if (expire == null)
+                File.Delete(key);
+            else
+                File.WriteAllText(key, "expire " + expire + "\n");
         }
 
         public void Dispose()
@@ -40,7 +55,7 @@ namespace Security.Tests
             return path;
         }
 
-        void SetDefinitions(string lines) => WriteFile(engine, Updater.DefinitionsFile, lines + "\nsignature Eicar-Test-Signature virus " + TestEnvironment.Eicar + "\n");
+        void SetDefinitions(string lines) => WriteFile(engine, Updater.DefinitionsFile, lines + "\n" + TestEnvironment.EicarSignature);
 
         static List<FileStatusData> Reports(Scanner scanner)
         {
@@ -188,16 +203,18 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ExpiryComesFromTheDefinitionsAndIsInForce()
+        public void TheLicenceIsTheKeyFilesDateAndIsInForce()
         {
-            SetDefinitions("version 8.20.30.0\nexpire 20991231");
             Savapi.Initialize(1);
-            Assert.Equal("20991231", Savapi.GetKeyExpiration());
+            Assert.Equal(KeyExpiry, Savapi.GetKeyExpiration());
             Savapi.Uninitialize();
 
-            SetDefinitions("version 8.20.30.0\nexpire 20200101");
-            Assert.Equal(Status.Expired, Assert.Throws<SavapiException>(() => Savapi.Initialize(1)).Code);
-            Assert.False(Savapi.IsInitialized);
+            foreach (var expire in new[] { "20200101", null })
+            {
+                WriteKey(engine, expire);
+                Assert.Equal(Status.Expired, Assert.Throws<SavapiException>(() => Savapi.Initialize(1)).Code);
+                Assert.False(Savapi.IsInitialized);
+            }
         }
 
         [Fact]

@@ -107,6 +107,22 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void TheEngineFoldersDefinitionsAreNotFoundWhileAnEicarFileBesideThemIs()
+        {
+            var eicar = Path.Combine(Savapi.SavapiSdkBinPath, "eicar.com");
+            File.WriteAllText(eicar, TestEnvironment.Eicar);
+            try
+            {
+                Scan(Savapi.SavapiSdkBinPath);
+                Assert.Equal(eicar, Assert.Single(found).FileDetails.Name);
+            }
+            finally
+            {
+                File.Delete(eicar);
+            }
+        }
+
+        [Fact]
         public void AFileFoundTwiceInAScanIsReportedOnce()
         {
             var folder = Folder(0);

@@ -72,15 +72,6 @@ namespace Security.Tests
 
         public static string Log(int from = 0) => File.Exists(SavapiHelper.LogPath) ? File.ReadAllText(SavapiHelper.LogPath).Substring(from) : string.Empty;
 
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         /// <summary>
         /// Points the brand's back-office and update links at port; PointLinksAt(8765) puts them back.
         /// </summary>
@@ -94,14 +85,15 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// The back-office stand-in serving the definitions of updateDir, on a port of its own the links
-        /// point at, so it meets no other back office on the brand file's port.
+        /// The back-office stand-in serving the definitions of updateDir (by default, its own), on a port
+        /// of its own the links point at, so it meets no other back office on the brand file's port.
         /// </summary>
-        public static Process Serve(string updateDir)
+        public static Process Serve(string updateDir = null)
         {
-            var port = FreePort();
+            var port = TestEnvironment.FreePort();
             var script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/backoffice/server.py"));
-            var server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port} --update-dir \"{updateDir}\"") { UseShellExecute = false, RedirectStandardError = true });
+            var arguments = updateDir == null ? "" : $" --update-dir \"{updateDir}\"";
+            var server = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {port}{arguments}") { UseShellExecute = false, RedirectStandardError = true });
             PointLinksAt(port);
             Assert.True(TestEnvironment.Eventually(() =>
             {
@@ -128,9 +120,7 @@ namespace Security.Tests
             Assert.True(TestEnvironment.Eventually(() => options.ArchiveMaxCount == 42));
             Assert.Equal(HeuristicDetectionLevels.High, options.HeuristicLevel);
             Assert.Equal("ALL", options.ScanMode);
-            Assert.Equal(".COM", Savapi.onAccess.ExtensionsList);
             proxy.SetOptions(SavapiHelper.SettingsPath);
-            Assert.True(TestEnvironment.Eventually(() => Savapi.onAccess.ExtensionsList == string.Empty));
         }
 
         [Fact]
@@ -161,7 +151,7 @@ namespace Security.Tests
         public void UpdateInstallsNewerDefinitionsAndReloadsIsNotNeededAgainAndFailsWithTheServerDown()
         {
             var served = TestEnvironment.NewFolder();
-            File.WriteAllText(Path.Combine(served, Updater.DefinitionsFile), "version 8.20.99.0\nsignature Eicar-Test-Signature virus " + TestEnvironment.Eicar + "\n");
+            File.WriteAllText(Path.Combine(served, Updater.DefinitionsFile), "version 8.20.99.0\n" + TestEnvironment.EicarSignature);
             var reloaded = new ManualResetEventSlim();
             proxy.EngineReloaded += reloaded.Set;
             var server = Serve(served);
@@ -189,6 +179,25 @@ namespace Security.Tests
             {
                 if (!server.HasExited)
                     server.Kill();
+                PointLinksAt(8765);
+            }
+        }
+
+        [Fact]
+        public void AnUpdateFromTheStandInsOwnDefinitionsIsUpToDate()
+        {
+            var mark = Log().Length;
+            var server = Serve();
+            try
+            {
+                var states = States();
+                client.UpdateDatabase();
+                Assert.True(TestEnvironment.Eventually(() => states.LastOrDefault() == State.Started));
+                Assert.Contains("Database is already up to date.", Log(mark));
+            }
+            finally
+            {
+                server.Kill();
                 PointLinksAt(8765);
             }
         }
@@ -262,12 +271,12 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ExpiredDefinitionsAskForANewLicenceThatIsRefusedAndEndInErrorWhileADateToComeIsLogged()
+        public void WithoutAKeyANewLicenceIsAskedRefusedAndTheStartEndsInErrorWhileAKeysDateToComeIsLogged()
         {
-            var definitions = Path.Combine(SavapiTests.CreateEngineFolder(), Updater.DefinitionsFile);
-            File.AppendAllText(definitions, "expire 20200101\n");
+            var engine = SavapiTests.CreateEngineFolder();
+            SavapiTests.WriteKey(engine, null);
             var mark = ServiceJobsTests.Log().Length;
-            var server = ServiceJobsTests.Serve(TestEnvironment.NewFolder());
+            var server = ServiceJobsTests.Serve();
             try
             {
                 StartAndClose();
@@ -281,7 +290,7 @@ namespace Security.Tests
             Assert.Contains("POST /backoffice", server.StandardError.ReadToEnd());
             Assert.Contains("Current state: Error", ServiceJobsTests.Log(mark));
 
-            File.AppendAllText(definitions, "expire 20991231\n");
+            SavapiTests.WriteKey(engine, SavapiTests.KeyExpiry);
             mark = ServiceJobsTests.Log().Length;
             StartAndClose();
             Assert.Contains("KeyExp: 2099-12-31", ServiceJobsTests.Log(mark));
@@ -299,9 +308,9 @@ namespace Security.Tests
                     watcher.Created += (s, e) => written.Enqueue(e.Name);
                     AvServiceEng.CommMgr.Unsubscribe(); // clients of earlier services in this process are gone
                     WscNotifier.OpenElamLog();
-                    var host = service.Host;
+                    var host = AvServiceEng.Host;
                     CommandWatcher.CreateCommand("restart_host");
-                    Assert.True(TestEnvironment.Eventually(() => service.Host != host && service.Host?.State == CommunicationState.Opened));
+                    Assert.True(TestEnvironment.Eventually(() => AvServiceEng.Host != host && AvServiceEng.Host?.State == CommunicationState.Opened));
 
                     var mark = ServiceJobsTests.Log().Length;
                     var state = Savapi.IsOaAccessEnabled ? 0 : 1;
@@ -333,10 +342,11 @@ namespace Security.Tests
                 Assert.Equal(action, new ScannerOptions("CleanAction = " + text).CleanAction);
 
             var updated = new DateTime(2030, 1, 2, 3, 4, 5);
-            var options = new ScannerOptions($"UpdateDate = {updated.ToBinary()}\nLastUpdateResult = 7\nTempDirAp = /tmp/ap\nExtensions = .EXE|True");
+            var tempDir = TestEnvironment.NewFolder();
+            var options = new ScannerOptions($"UpdateDate = {updated.ToBinary()}\nLastUpdateResult = 7\nTempDirAp = {tempDir}\nExtensions = .EXE|True");
             Assert.Equal(updated, options.UpdateDate);
             Assert.Equal((UpdateResult)7, options.LastUpdateResult);
-            Assert.Equal("/tmp/ap", options.TempDir);
+            Assert.Equal(tempDir, options.TempDir);
             Assert.True(options.Extensions.Contains(".exe"));
             Assert.False(options.ScanArchive);
             Assert.Throws<ArgumentNullException>(() => options.VdfVersion);

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
-using System.Threading;
 using AvSrvEngine;
 using Xunit;
 
@@ -47,11 +44,7 @@ namespace Security.Tests
         [Fact]
         public void ServiceStartsAndAClientSubscribes()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            AvServiceEng.HostPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
+            AvServiceEng.HostPort = TestEnvironment.FreePort();
             SavapiTests.CreateEngineFolder();
             ServiceFixture.Restartable();
             var service = new AvServiceEng();
@@ -76,9 +69,11 @@ namespace Security.Tests
                 Assert.Equal("state Started", callback.Next());
                 client.GetSettingsLoaded();
                 Assert.Equal("settings loaded False", callback.Next());
+                client.GetOptions();
+                Assert.Equal("state Started", callback.Next());
+                client.GetSettingsLoaded();
+                Assert.Equal("settings loaded True", callback.Next());
                 client.UnSubscribe();
-                client.ShutDown();
-                Assert.True(SpinWait.SpinUntil(() => !SavapiNET.Savapi.IsInitialized, 15000));
             }
             finally
             {

@@ -40,11 +40,25 @@ namespace Security.Tests
 
         public const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 
+        /// <summary>
+        /// The EICAR signature as the engine stand-in's definitions hold it, in hexadecimal.
+        /// </summary>
+        public static readonly string EicarSignature = "signature Eicar-Test-Signature virus " + BitConverter.ToString(System.Text.Encoding.ASCII.GetBytes(Eicar)).Replace("-", "") + "\n";
+
         public static bool Eventually(Func<bool> condition)
         {
             for (int i = 0; i < 150 && !condition(); i++)
                 System.Threading.Thread.Sleep(100);
             return condition();
+        }
+
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static string NewFolder()
