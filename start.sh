@@ -19,4 +19,9 @@ if [ -f stubs/backoffice/server.py ]; then
     python3 stubs/backoffice/server.py 8765 &
     trap "kill $! 2>/dev/null" EXIT
 fi
-mono "$bin/AvSrvEngine.exe" "$@"
+# The service manager's stand-in (stubs/ServiceController) knows the service from its record: the
+# process id, then the command that starts it again.
+services=${XDG_DATA_HOME:-$HOME/.local/share}/Services
+mkdir -p "$services"
+(printf '%s\n' "$BASHPID" "$(printf '%q ' env MONO_IOMAP=all "MONO_REGISTRY_PATH=$MONO_REGISTRY_PATH" mono "$bin/AvSrvEngine.exe")" > "$services/SecurityAvSrv"
+ exec mono "$bin/AvSrvEngine.exe" "$@")

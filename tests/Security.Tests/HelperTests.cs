@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.ServiceModel;
+using System.ServiceProcess;
 using System.Threading;
 using AvSrvEngine;
 using AvSrvEngine.Util;
@@ -206,6 +209,23 @@ namespace Security.Tests
             Assert.True(TestEnvironment.Eventually(() => states.Contains(SavapiHelper.SavapiState.ReloadEngineEnded) || states.Contains(SavapiHelper.SavapiState.Started)));
             Global.Proxy.CancelUpdate();
             Assert.False(Global.Proxy.IsUpdateActive);
+        }
+
+        [Fact]
+        public void ClientReconnectsAfterTheServiceRestartsItsHost()
+        {
+            // The service runs in this process, so its record names this process.
+            Directory.CreateDirectory(ServiceController.Folder);
+            File.WriteAllLines(Path.Combine(ServiceController.Folder, ServiceTool.AvSrvServiceName), new[] { Process.GetCurrentProcess().Id.ToString(), "true" });
+            var host = fixture.Service.Host;
+            CommandWatcher.CreateCommand("restart_host");
+            Assert.True(TestEnvironment.Eventually(() => fixture.Service.Host != host && fixture.Service.Host?.State == CommunicationState.Opened));
+            // The first one-way call after the close still goes out; the next fails and reconnects.
+            Global.Proxy.SetState(SavapiHelper.SavapiState.Started);
+            Global.Proxy.SetState(SavapiHelper.SavapiState.Started);
+            Global.SettingsString = null;
+            Global.Proxy.GetOptions();
+            Assert.NotNull(Global.SettingsString);
         }
 
         [Fact]
