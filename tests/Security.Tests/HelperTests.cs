@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.ServiceModel;
+using System.ServiceProcess;
 using System.Threading;
 using AvSrvEngine;
 using AvSrvEngine.Util;
@@ -190,6 +193,23 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ClientReconnectsAfterTheServiceRestartsItsHost()
+        {
+            // The service runs in this process, so its record names this process.
+            Directory.CreateDirectory(ServiceController.Folder);
+            File.WriteAllLines(Path.Combine(ServiceController.Folder, ServiceTool.AvSrvServiceName), new[] { Process.GetCurrentProcess().Id.ToString(), "true" });
+            var host = AvServiceEng.Host;
+            CommandWatcher.CreateCommand("restart_host");
+            Assert.True(TestEnvironment.Eventually(() => AvServiceEng.Host != host && AvServiceEng.Host?.State == CommunicationState.Opened));
+            // The first one-way call after the close still goes out; the next fails and reconnects.
+            Global.Proxy.SetState(SavapiHelper.SavapiState.Started);
+            Global.Proxy.SetState(SavapiHelper.SavapiState.Started);
+            Global.SettingsString = null;
+            Global.Proxy.GetOptions();
+            Assert.NotNull(Global.SettingsString);
+        }
+
+        [Fact]
         public void CreateProxyConnectsAndLoadsTheOptions()
         {
             Assert.True(fixture.Connected);
@@ -363,7 +383,7 @@ namespace Security.Tests
             var proxy = new AvServiceProxy();
             try
             {
-                Assert.True(TestEnvironment.Eventually(() => AvServiceEng.Host?.State == System.ServiceModel.CommunicationState.Opened));
+                Assert.True(TestEnvironment.Eventually(() => AvServiceEng.Host?.State == CommunicationState.Opened));
                 Assert.True(proxy.CreateChannel());
                 proxy.ShutDownFromTray();
                 Assert.True(program.Join(15000));
