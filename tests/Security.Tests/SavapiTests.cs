@@ -23,23 +23,9 @@ namespace Security.Tests
             var folder = TestEnvironment.NewFolder();
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libsavapi.so"), Path.Combine(folder, "savapi.dll"));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Updater.DefinitionsFile), Path.Combine(folder, Updater.DefinitionsFile));
-            WriteKey(folder, KeyExpiry);
+            TestEnvironment.WriteKey(folder, TestEnvironment.KeyExpiry);
             Savapi.SavapiSdkBinPath = folder;
             return folder;
-        }
-
-        public const string KeyExpiry = "20991231";
-
-        /// <summary>
-        /// The engine's licence key file; a null date removes it.
-        /// </summary>
-        public static void WriteKey(string folder, string expire)
-        {
-            var key = Path.Combine(folder, "HBEDV.KEY");
-            if (expire == null)
-                File.Delete(key);
-            else
-                File.WriteAllText(key, "expire " + expire + "\n");
         }
 
         public void Dispose()
@@ -206,12 +192,12 @@ namespace Security.Tests
         public void TheLicenceIsTheKeyFilesDateAndIsInForce()
         {
             Savapi.Initialize(1);
-            Assert.Equal(KeyExpiry, Savapi.GetKeyExpiration());
+            Assert.Equal(TestEnvironment.KeyExpiry, Savapi.GetKeyExpiration());
             Savapi.Uninitialize();
 
             foreach (var expire in new[] { "20200101", null })
             {
-                WriteKey(engine, expire);
+                TestEnvironment.WriteKey(engine, expire);
                 Assert.Equal(Status.Expired, Assert.Throws<SavapiException>(() => Savapi.Initialize(1)).Code);
                 Assert.False(Savapi.IsInitialized);
             }

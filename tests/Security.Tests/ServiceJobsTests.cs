@@ -274,7 +274,7 @@ namespace Security.Tests
         public void WithoutAKeyANewLicenceIsAskedRefusedAndTheStartEndsInErrorWhileAKeysDateToComeIsLogged()
         {
             var engine = SavapiTests.CreateEngineFolder();
-            SavapiTests.WriteKey(engine, null);
+            TestEnvironment.WriteKey(engine, null);
             var mark = ServiceJobsTests.Log().Length;
             var server = ServiceJobsTests.Serve();
             try
@@ -290,7 +290,7 @@ namespace Security.Tests
             Assert.Contains("POST /backoffice", server.StandardError.ReadToEnd());
             Assert.Contains("Current state: Error", ServiceJobsTests.Log(mark));
 
-            SavapiTests.WriteKey(engine, SavapiTests.KeyExpiry);
+            TestEnvironment.WriteKey(engine, TestEnvironment.KeyExpiry);
             mark = ServiceJobsTests.Log().Length;
             StartAndClose();
             Assert.Contains("KeyExp: 2099-12-31", ServiceJobsTests.Log(mark));

@@ -52,6 +52,20 @@ namespace Security.Tests
             return condition();
         }
 
+        public const string KeyExpiry = "20991231";
+
+        /// <summary>
+        /// The engine's licence key file; a null date removes it.
+        /// </summary>
+        public static void WriteKey(string folder, string expire)
+        {
+            var key = Path.Combine(folder, "HBEDV.KEY");
+            if (expire == null)
+                File.Delete(key);
+            else
+                File.WriteAllText(key, "expire " + expire + "\n");
+        }
+
         public static int FreePort()
         {
             var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
