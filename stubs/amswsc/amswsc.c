@@ -8,8 +8,7 @@
  */
 #include <stdarg.h>
 #include <stdio.h>
-#include <stdlib.h>
-#include <time.h>
+#include "../savapi/licence.h"
 
 typedef struct { const char *key_path; unsigned product_id, api_major_version, api_minor_version; } AMSWSC_AUTH_DATA;
 typedef struct { const char *LogFile; } log_user_data_t;
@@ -46,22 +45,10 @@ int AMSWSC_set_log_callback(AMSWSC_LOG_CALLBACK callback, int level, log_user_da
 
 int AMSWSC_authenticate(AMSWSC_AUTH_DATA *auth)
 {
-    char line[256], expire[16] = "", *c;
-    time_t now = time(NULL);
-    struct tm *t = localtime(&now);
-    FILE *f;
+    char expire[16];
     snprintf(key_path, sizeof key_path, "%s", auth->key_path ? auth->key_path : "");
-    for (c = key_path; *c; c++)
-        if (*c == '\\')
-            *c = '/';
-    if ((f = fopen(key_path, "r")))
-    {
-        while (fgets(line, sizeof line, f) && sscanf(line, "expire %15s", expire) != 1)
-            ;
-        fclose(f);
-    }
     product_id = auth->product_id;
-    authenticated = *expire && atoi(expire) >= (t->tm_year + 1900) * 10000 + (t->tm_mon + 1) * 100 + t->tm_mday;
+    authenticated = licence_valid(key_path, expire);
     say("AMSWSC_authenticate key=%s product=%u api=%u.%u authenticated=%d", key_path, product_id, auth->api_major_version, auth->api_minor_version, authenticated);
     return !authenticated; /* 1: refused */
 }

@@ -28,8 +28,8 @@
 #include <string.h>
 #include <sys/inotify.h>
 #include <sys/stat.h>
-#include <time.h>
 #include <unistd.h>
+#include "licence.h"
 
 /* Status, as SavapiNET.Status */
 enum { SUCCESS, BUSY, INVALID_PARAMETER, NOT_INITIALIZED, ALREADY_INITIALIZED, FILE_NOT_FOUND,
@@ -91,15 +91,6 @@ static void logf_(int level, const char *format, ...)
     logger(level, message, log_user);
 }
 
-static void unix_path(char *out, size_t size, const char *path)
-{
-    char *c;
-    snprintf(out, size, "%s", path ? path : "");
-    for (c = out; *c; c++)
-        if (*c == '\\')
-            *c = '/';
-}
-
 static void free_definitions(struct definitions *d)
 {
     int i;
@@ -107,13 +98,6 @@ static void free_definitions(struct definitions *d)
         free(d->sigs[i].name), free(d->sigs[i].type), free(d->sigs[i].text);
     if (d)
         free(d->sigs), free(d);
-}
-
-static int today(void)
-{
-    time_t now = time(NULL);
-    struct tm *t = localtime(&now);
-    return (t->tm_year + 1900) * 10000 + (t->tm_mon + 1) * 100 + t->tm_mday;
 }
 
 static int load_definitions(const char *dir, struct definitions **out)
@@ -189,34 +173,15 @@ int SAVAPI_engine_versions_get(SAVAPI_version *engine, SAVAPI_version *pack, SAV
     return SUCCESS;
 }
 
-/* The licence: the key file's line "expire yyyyMMdd"; none, or a date passed, is no licence. */
-static int read_key(const char *file)
-{
-    char path[4096], line[256];
-    FILE *f;
-    unix_path(path, sizeof path, file);
-    *key_expire = 0;
-    if ((f = fopen(path, "r")))
-    {
-        while (fgets(line, sizeof line, f) && sscanf(line, "expire %15s", key_expire) != 1)
-            ;
-        fclose(f);
-    }
-    if (!*key_expire || atoi(key_expire) < today())
-    {
-        logf_(LOG_ERROR, "No valid licence in %s", path);
-        return EXPIRED;
-    }
-    return SUCCESS;
-}
-
 int SAVAPI_initialize(GLOBAL_INIT *p)
 {
-    int status;
     if (defs)
         return ALREADY_INITIALIZED;
-    if ((status = read_key(p->key_file)) != SUCCESS)
-        return status;
+    if (!licence_valid(p->key_file, key_expire))
+    {
+        logf_(LOG_ERROR, "No valid licence in %s", p->key_file);
+        return EXPIRED;
+    }
     return reload(p->vdf_dir);
 }
 
