@@ -32,7 +32,7 @@ namespace AvSrvEngine
             {
                 using (var stream = File.OpenRead(path))
                 {
-                    list.Items = (List<ExcludedItem>)new BinaryFormatter().Deserialize(stream);
+                    list.Items = (List<ExcludedItem>)new BinaryFormatter { Binder = new ServiceTypesBinder() }.Deserialize(stream);
                 }
             }
             catch (Exception)

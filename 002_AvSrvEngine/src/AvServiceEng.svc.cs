@@ -2366,6 +2366,10 @@ namespace AvSrvEngine
                     }
                 }
 
+                // Without a quarantine copy the file is kept.
+                if (errQuarantineCnt == 0)
+                    return false;
+
                 var name = data.FileDetails.Name;
 
                 bool wasInUse;
@@ -3564,7 +3568,7 @@ namespace AvSrvEngine
         public static List<FileStatusData> DeserializeValues(string path)
         {
             object result = null;
-            BinaryFormatter bf = new BinaryFormatter();
+            BinaryFormatter bf = new BinaryFormatter { Binder = new ServiceTypesBinder() };
 
             try
             {
@@ -3659,6 +3663,7 @@ namespace AvSrvEngine
                 {
                     PendingOperationsQueue.Enqueue(PendingOperations.UpdateDatabase);
                 }
+                return;
             }
 
             if (!Lock())
@@ -3672,6 +3677,7 @@ namespace AvSrvEngine
             OnAvStateChanged();
 
             Updater updater = new Updater();
+            updater.UpdateFinished += OnUpdateDatabaseFinished;
             updater.OnUpdateProgress += OnUpdateDatabaseProgress;
             updater.UpdateEngine();
         }

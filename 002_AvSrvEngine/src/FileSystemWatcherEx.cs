@@ -42,6 +42,17 @@ namespace AvSrvEngine
             _watcher = new FileSystemWatcher();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                // Ends the consumer task and releases the watcher's handle.
+                _cancellationTokenSource?.Cancel();
+                _watcher.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         // Turns the file system watcher on or off.
         // While off, calling this property won't lead into anything
         // and the internal event buffer will be cleared.
@@ -98,12 +109,16 @@ namespace AvSrvEngine
             }
             remove
             {
-                _watcher.Changed -= BufferEvent;
-                _watcher.Created -= BufferEvent;
-                _watcher.Renamed -= BufferEvent;
                 if (_onAllChangesHandler != null)
                 {
                     _onAllChangesHandler -= value;
+                }
+                // BufferEvent is detached after the last handler is removed.
+                if (_onAllChangesHandler == null)
+                {
+                    _watcher.Changed -= BufferEvent;
+                    _watcher.Created -= BufferEvent;
+                    _watcher.Renamed -= BufferEvent;
                 }
             }
         }
@@ -191,16 +206,20 @@ namespace AvSrvEngine
         {
             // Runs on a pool thread. Handlers for All are called from here, not from the watcher's
             // thread.
+            // The consumer keeps the source and buffer it was started with; re-enabling replaces
+            // the fields for the next consumer.
+            var cancellationTokenSource = _cancellationTokenSource;
+            var fileSystemEventBuffer = _fileSystemEventBuffer;
             Task tmp = Task.Factory.StartNew(() =>
             {
-                while (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
+                while (cancellationTokenSource != null && !cancellationTokenSource.IsCancellationRequested)
                 {
                     try
                     {
                         // Each item is removed as it is enumerated. The loop blocks while the
                         // buffer is empty and throws OperationCanceledException when the token is
                         // cancelled.
-                        foreach (var e in _fileSystemEventBuffer.GetConsumingEnumerable(_cancellationTokenSource.Token))
+                        foreach (var e in fileSystemEventBuffer.GetConsumingEnumerable(cancellationTokenSource.Token))
                         {
                             if (_onAllChangesHandler != null)
                             {
@@ -215,11 +234,12 @@ namespace AvSrvEngine
                     }
                     catch (Exception)
                     {
-                        if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
+                        if (cancellationTokenSource != null && !cancellationTokenSource.IsCancellationRequested)
                         {
-                            // A handler exception is swallowed and another consumer task is
-                            // started, provided the source has not been cancelled.
+                            // A handler exception is swallowed and another consumer task takes
+                            // over from this one, provided the source has not been cancelled.
                             RaiseBufferedEventsUntilCancelled();
+                            return;
                         }
                     }
                 }

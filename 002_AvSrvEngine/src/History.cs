@@ -122,6 +122,8 @@ namespace AvSrvEngine
 
 
         public delegate void HistoryLoadedDelegate(List<HistoryFile> files);
+        // The handler belongs to this run, not to the saved metadata.
+        [field: NonSerialized]
         private event HistoryLoadedDelegate LoadCompleted;
         public void SetOnLoadEvent(HistoryLoadedDelegate loadCompleted)
         {

@@ -141,7 +141,15 @@ namespace AvSrvEngine
         private void OnLoadCompleted(IAsyncResult result)
         {
             Action<string> worker = ((Action<string>)((System.Runtime.Remoting.Messaging.AsyncResult)result).AsyncDelegate);
-            worker.EndInvoke(result);
+            // A failed load leaves IsLoaded false; the completion is still reported.
+            try
+            {
+                worker.EndInvoke(result);
+            }
+            catch (Exception ex)
+            {
+                AvServiceEng.Log.Write("Quarantine load exception: " + ex.Message, false);
+            }
 
             if (LoadCompleted != null)
                 LoadCompleted();
@@ -204,15 +212,15 @@ namespace AvSrvEngine
                                      MalwareDescription = data.MalwareInfo.Message,
                                      Removable = data.MalwareInfo.Removable
                                  };
+            // Details that cannot be written leave no quarantine file and fail the add.
+            var details = item.Serialize();
+            if (details == null)
+                throw new InvalidDataException("Quarantine details cannot be written for " + path);
             data.QuarantineItem = item;
 
             using (var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var destFile = new FileStream(encodedPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
             {
-                var details = item.Serialize();
-                if (details == null)
-                    return;
-
                 destFile.Write(BitConverter.GetBytes(details.Length), 0, 4);
                 destFile.Write(details, 0, details.Length);
 

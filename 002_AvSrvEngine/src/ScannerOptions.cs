@@ -510,8 +510,8 @@ namespace AvSrvEngine
         {
             get
             {
-                // The stored text "None" maps to Ignore. Disinfect, Error and any other text fall
-                // back to Quarantine.
+                // The stored texts "None" and "Ignore" map to Ignore. Disinfect, Error and any
+                // other text fall back to Quarantine.
                 switch (_settings.Get("CleanAction", null))
                 {
                     case "Quarantine":
@@ -519,6 +519,7 @@ namespace AvSrvEngine
                     case "Delete":
                         return SavapiHelper.CleanAction.Delete;
                     case "None":
+                    case "Ignore":
                         return SavapiHelper.CleanAction.Ignore;
                     case "Recommended":
                         return SavapiHelper.CleanAction.Recommended;

@@ -40,7 +40,10 @@ namespace AvSrvEngine
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    string[] keyValue = line.Split(new[] { Delimiter }, StringSplitOptions.None);
+                    // The value is all that follows the first delimiter; a line without one holds no value.
+                    string[] keyValue = line.Split(new[] { Delimiter }, 2, StringSplitOptions.None);
+                    if (keyValue.Length < 2)
+                        continue;
                     if (!Table.ContainsKey(keyValue[0]))
                     {
                         //add
@@ -135,7 +138,7 @@ namespace AvSrvEngine
                     LoadTable(content);
                     break;
                 }
-                catch (IOException)
+                catch (IOException) when (retries > 1)
                 {
                     System.Threading.Thread.Sleep(200);
                 }
@@ -167,7 +170,7 @@ namespace AvSrvEngine
                     File.WriteAllText(Path, contentBuilder.ToString());
                     break;
                 }
-                catch (IOException)
+                catch (IOException) when (retries > 1)
                 {
                     System.Threading.Thread.Sleep(200);
                 }

@@ -1,7 +1,9 @@
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using AvSrvEngine;
 using Helper.Proxy;
@@ -107,6 +109,17 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void AFileWhoseQuarantineDetailsCannotBeWrittenIsKept()
+        {
+            var file = NewFiles("a")[0];
+            var data = Found(file, CleanAction.Quarantine);
+            data.MalwareInfo.Message = null;
+            Proxy.CleanFile(data);
+            Assert.True(TestEnvironment.Eventually(() => File.ReadAllText(SavapiHelper.LogPath).Contains($"FILE: {file} CLEANING RESULT: Error")));
+            Assert.True(File.Exists(file));
+        }
+
+        [Fact]
         public void AFileThatCannotBeDeletedIsHandedToDeleteOnReboot()
         {
             // what a locked file is on Windows: the system refuses its removal
@@ -124,6 +137,9 @@ namespace Security.Tests
             var list = Path.Combine(TestEnvironment.NewFolder(), "list");
             fixture.Service.Clean(list);
             Assert.Contains("CLEAN: File path does not exist: " + list, File.ReadAllText(SavapiHelper.LogPath));
+            using (var stream = File.Create(list))
+                new BinaryFormatter().Serialize(stream, new Hashtable());
+            Assert.Null(AvServiceEng.DeserializeValues(list));
             File.WriteAllText(list, "");
             fixture.Service.DeleteFromQuarantine(list);
             Assert.True(File.Exists(list));
@@ -182,6 +198,8 @@ namespace Security.Tests
         {
             var folder = TestEnvironment.NewFolder();
             var history = new History(folder);
+            var loadedAsync = new ManualResetEvent(false);
+            history.SetOnLoadEvent(files => loadedAsync.Set());
             history.Add(new HistoryFile { FilePath = Path.Combine(folder, "record"), TotalScanned = 5, FoundCount = 2, CleanedCount = 1, IssueFiles = { new FileStatusData(), new FileStatusData() } });
             history.Save();
             var loaded = new History(folder);

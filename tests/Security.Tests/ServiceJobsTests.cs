@@ -61,12 +61,14 @@ namespace Security.Tests
     {
         readonly AvServiceProxy proxy;
         readonly IAvServiceEng client;
+        readonly AvServiceEng service;
 
         public ServiceJobsTests(ServiceJobsFixture fixture)
         {
             TestEnvironment.Install();
             proxy = fixture.Proxy;
             client = fixture.Client;
+            service = fixture.Service;
         }
 
 
@@ -194,6 +196,9 @@ namespace Security.Tests
                 client.UpdateDatabase();
                 Assert.True(TestEnvironment.Eventually(() => states.LastOrDefault() == State.Started));
                 Assert.Contains("Database is already up to date.", Log(mark));
+                states = States();
+                service.UpdateDatabaseNonAsync();
+                Assert.True(TestEnvironment.Eventually(() => states.LastOrDefault() == State.Started));
             }
             finally
             {
@@ -338,7 +343,7 @@ namespace Security.Tests
             foreach (var (text, type) in new[] { ("Quick", ScanTypes.Quick), ("Deep", ScanTypes.Deep), ("Custom", ScanTypes.Custom), ("Full", ScanTypes.Quick) })
                 Assert.Equal(type, new ScannerOptions("ScanType = " + text).ScanType);
             foreach (var (text, action) in new[] { ("Quarantine", SavapiHelper.CleanAction.Quarantine), ("Delete", SavapiHelper.CleanAction.Delete),
-                ("None", SavapiHelper.CleanAction.Ignore), ("Recommended", SavapiHelper.CleanAction.Recommended), ("Disinfect", SavapiHelper.CleanAction.Quarantine) })
+                ("None", SavapiHelper.CleanAction.Ignore), ("Ignore", SavapiHelper.CleanAction.Ignore), ("Recommended", SavapiHelper.CleanAction.Recommended), ("Disinfect", SavapiHelper.CleanAction.Quarantine) })
                 Assert.Equal(action, new ScannerOptions("CleanAction = " + text).CleanAction);
 
             var updated = new DateTime(2030, 1, 2, 3, 4, 5);
@@ -365,6 +370,9 @@ namespace Security.Tests
             read.Load();
             Assert.Equal(settings.Table, read.Table);
             Assert.Equal("True", read.Get("ScanArchive"));
+            File.AppendAllText(path, "\n");
+            read.Load();
+            Assert.Equal(settings.Table, read.Table);
         }
 
         [Fact]

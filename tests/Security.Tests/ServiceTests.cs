@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.ServiceModel;
 using AvSrvEngine;
+using AvSrvEngine.Util;
 using Xunit;
 
 namespace Security.Tests
@@ -91,6 +93,21 @@ namespace Security.Tests
             Assert.True(folder.Match(@"C:\Data\sub\x.exe"));
             Assert.False(folder.Match(@"C:\Database\x.exe"));
             Assert.True(new ExcludedItem { Type = AlwaysAllowedType.Path, Path = @"*\tmp\*.js" }.Match(@"D:\Tmp\x.js"));
+            Assert.True(new ExcludedItem { Type = AlwaysAllowedType.Path, Path = @"C:\a\b.exe*" }.Match(@"C:\a\b.exe"));
+        }
+
+        [Fact]
+        public void StringHelpersEscapeCompareAndShortenTheWholeText()
+        {
+            Assert.Equal(@"a\\''b", @"a\'b".EscapeMySql());
+            Assert.Equal("&amp;lt; &lt;", "&lt; <".EscapeXml());
+            Assert.Equal("a\U0001F600b", "a\U0001F600\uD800b".CleanInvalidXmlChars());
+            Assert.True("a@b.com".IsEmailValid());
+            Assert.False("a@b.com x".IsEmailValid());
+            Assert.False(new List<string> { "a", "a" }.IsContentEqual(new List<string> { "a", "b" }));
+            Assert.False(new List<string> { "a" }.IsContentEqual(new List<string> { "A" }, StringComparison.Ordinal));
+            var name = new string('n', 300);
+            Assert.Equal(name, name.SquashPath(250));
         }
 
         [Fact]
@@ -111,6 +128,24 @@ namespace Security.Tests
             SpecialFiles.Load(list);
             Assert.True(SpecialFiles.IsOnWhiteList(@"C:\Tools\x.exe"));
             Assert.False(SpecialFiles.IsOnWhiteList(@"C:\Other\x.exe"));
+        }
+
+        [Fact]
+        public void AFileWatcherKeepsReportingChangesToTheHandlersLeft()
+        {
+            var folder = TestEnvironment.NewFolder();
+            var changed = new BlockingCollection<string>();
+            FileSystemEventHandler removed = (s, e) => { }, kept = (s, e) => changed.Add(e.Name);
+            using (var watcher = new FileSystemWatcherEx { Path = folder })
+            {
+                watcher.All += removed;
+                watcher.All += kept;
+                watcher.All -= removed;
+                watcher.EnableRaisingEvents = true;
+                File.WriteAllText(Path.Combine(folder, "a"), "a");
+                Assert.True(changed.TryTake(out var name, 10000));
+                Assert.Equal("a", name);
+            }
         }
 
         [Fact]

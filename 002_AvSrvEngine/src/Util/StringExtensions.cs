@@ -80,9 +80,10 @@ namespace AvSrvEngine.Util
             if (strings.Count != others.Count)
                 return false;
 
+            // Each value occurs as often in both lists under the given comparison.
             foreach (string s in strings)
             {
-                if (!others.ContainsByContent(s))
+                if (strings.Count(o => string.Equals(o, s, comparisonType)) != others.Count(o => string.Equals(o, s, comparisonType)))
                 {
                     return false;
                 }
@@ -320,11 +321,12 @@ namespace AvSrvEngine.Util
         }
 
         /// <summary>
-        /// Escape string for xml markup characters ( &lt; &gt; " )
+        /// Escape string for xml markup characters ( &amp; &lt; &gt; " )
         /// </summary>
         public static string EscapeXml(this string xmlString)
         {
             StringBuilder sb = new StringBuilder(xmlString);
+            sb.Replace("&", "&amp;");
             sb.Replace("\"", "&quot;");
             sb.Replace("<", "&lt;");
             sb.Replace(">", "&gt;");
@@ -342,8 +344,9 @@ namespace AvSrvEngine.Util
             // From xml spec valid chars: 
             // #x9 | #xA | #xD | [#x20-#xD7FF] | [#xE000-#xFFFD] | [#x10000-#x10FFFF]  
             // any Unicode character, excluding the surrogate blocks, FFFE, and FFFF. 
-            string re = @"[^\x09\x0A\x0D\x20-\uD7FF\uE000-\uFFFD\u10000-\u10FFFF]";
-            // Removes every character outside the ranges listed in the pattern.
+            // [#x10000-#x10FFFF] stands in a string as a surrogate pair, which is kept; an unpaired
+            // surrogate is removed with every character outside the other ranges.
+            string re = @"[^\x09\x0A\x0D\x20-\uD7FF\uE000-\uFFFD\uD800-\uDFFF]|[\uD800-\uDBFF](?![\uDC00-\uDFFF])|(?<![\uD800-\uDBFF])[\uDC00-\uDFFF]";
             return Regex.Replace(xmlString, re, "");
         }        
 
@@ -352,8 +355,8 @@ namespace AvSrvEngine.Util
         /// </summary>
         public static string EscapeMySql(this string str)
         {
-            // Only doubles single quotes; no other characters are changed.
-            return str.Replace("'", "''");
+            // Doubles backslashes, which MySql reads as escapes, and single quotes.
+            return str.Replace("\\", "\\\\").Replace("'", "''");
         }
 
         /// <summary>
@@ -364,7 +367,7 @@ namespace AvSrvEngine.Util
             if (string.IsNullOrEmpty(str))
                 return false;
 
-            Regex emailRgx = new Regex(@"^[a-zA-Z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-zA-Z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-zA-Z0-9](?:[a-zA-Z0-9-]*[a-zA-Z0-9])?\.)+[a-zA-Z0-9](?:[a-zA-Z0-9-]*[a-zA-Z0-9])?");
+            Regex emailRgx = new Regex(@"^[a-zA-Z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-zA-Z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-zA-Z0-9](?:[a-zA-Z0-9-]*[a-zA-Z0-9])?\.)+[a-zA-Z0-9](?:[a-zA-Z0-9-]*[a-zA-Z0-9])?$");
             return emailRgx.Match(str).Success;
         }
 
@@ -380,9 +383,9 @@ namespace AvSrvEngine.Util
             StringBuilder builder = new StringBuilder(path);
             int last = path.LastIndexOfAny(new[] { '\\', '/' });
 
-            // A last separator at index 2 means only a drive root such as "C:\file" exists, so
-            // nothing can be shortened.
-            if (last == 2)
+            // A last separator at index 2 or before (or none) means only a root such as "C:\file"
+            // exists, so nothing can be shortened.
+            if (last <= 2)
                 return path;
 
             // For example, "C:\dir\sub\file.txt" (19 chars, last separator at index 10) with a
@@ -445,7 +448,7 @@ namespace AvSrvEngine.Util
 
                 // Tries every split where the multiple wildcard absorbs input[strIndex..i-1] and
                 // matching continues after the wildcard.
-                for (var i = strIndex; i < input.Length; i++)
+                for (var i = strIndex; i <= input.Length; i++)
                 {
                     var incStrIndex = i;
                     var incPatIndex = patIndex + 1;

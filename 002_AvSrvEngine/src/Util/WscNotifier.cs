@@ -848,15 +848,15 @@ namespace AvSrvEngine.Util
 
                 try
                 {
-                    // Start the service, and wait until its status is "Running".
+                    // Start the service, and wait up to a minute until its status is "Running".
                     service.Start();
-                    service.WaitForStatus(ServiceControllerStatus.Running);
+                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
 
                     // Display the current service status.
                     Console.WriteLine("The {0} service status is now set to {1}.",
                         serviceName, service.Status.ToString());
                 }
-                catch (InvalidOperationException ex)
+                catch (Exception ex) when (ex is InvalidOperationException || ex is System.ServiceProcess.TimeoutException)
                 {
                     Console.WriteLine("Could not start the {0} service.", serviceName);
                     Console.WriteLine(ex.Message);
