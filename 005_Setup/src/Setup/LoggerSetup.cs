@@ -114,12 +114,13 @@ namespace Setup
         }
 
         /// <summary>
-        /// Joins args with ", " and trims the trailing separator, e.g. {"a","b"} gives "Argument
-        /// list: a, b". An empty array gives "Argument list: No parameter".
+        /// Writes the message, then args joined with ", " with the trailing separator trimmed, e.g.
+        /// "Start", {"a","b"} gives "Start Argument list: a, b". An empty array gives "Start Argument
+        /// list: No parameter".
         /// </summary>
         public static void Write(string message, string[] args, bool noTimeStamp = false)
         {
-            StringBuilder stb = new StringBuilder("Argument list: ");
+            StringBuilder stb = new StringBuilder(message + " Argument list: ");
             foreach (string arg in args)
             {
                 stb.Append(arg);

@@ -48,7 +48,10 @@ namespace Util
         public void WriteValue(string key, string value, string section = null)
         {
             if (_iniString == null)
-                WritePrivateProfileString(section, key, value, Path);
+            {
+                if (WritePrivateProfileString(section, key, value, Path) == 0)
+                    throw new IOException("写入INI失败: " + Path);
+            }
             else
                 WriteValueByIniString(section, key, value);
         }
