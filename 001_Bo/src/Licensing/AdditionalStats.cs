@@ -59,6 +59,7 @@ namespace Licensing {
       try {
         Stream dataStream = request.GetRequestStream();
         dataStream.Write(byteArray,0,byteArray.Length);
+        dataStream.Close();
         using ( WebResponse response = request.GetResponse() ) {
           using ( dataStream = response.GetResponseStream() ) {
             using ( StreamReader reader = new StreamReader(dataStream) ) {
@@ -101,7 +102,7 @@ namespace Licensing {
         LabelSetup.LabelId,Environment.OSVersion.Version,
         BitTranslate(Helper.Helper.Is64BitOS),
         Helper.Helper.ApplicationVersionStr,
-        Helper.Helper.MySqlEscape(_reason),
+        WebUtility.UrlEncode(Helper.Helper.MySqlEscape(_reason)),
         Helper.Helper.MySqlEscape(UnambiguousTags.GetUid()),
         BitTranslate(_registered),
         _logId);
