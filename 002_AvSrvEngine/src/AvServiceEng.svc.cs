@@ -175,7 +175,7 @@ namespace AvSrvEngine
         /// while scan is in progress and should be paused until scan completes - engine operations (reload engine, update engine and options) are queued 
         /// until scan completes.
         /// </summary>
-        private static Queue<PendingOperations> PendingOperationsQueue = new Queue<PendingOperations>();
+        private static ConcurrentQueue<PendingOperations> PendingOperationsQueue = new ConcurrentQueue<PendingOperations>();
 
         private static ConcurrentQueue<string> ApQueue = new ConcurrentQueue<string>();
         private static List<WaitingFileData> WaitingFiles = new List<WaitingFileData>();
@@ -388,7 +388,7 @@ namespace AvSrvEngine
 			}
             Log.Write("Initializing engine finished at " + DateTime.Now);
             initializeTimer.Stop();
-            Log.Write("Initializing elapsed " + initializeTimer.Elapsed.Seconds + " sec");
+            Log.Write("Initializing elapsed " + (int)initializeTimer.Elapsed.TotalSeconds + " sec");
         }
 
         public static void InstallDriver(string filePath, String args)
@@ -1375,14 +1375,12 @@ namespace AvSrvEngine
 
         private void OnPendingOperationsTimer(object sender, ElapsedEventArgs e)
         {
-            if (PendingOperationsQueue.Count == 0)
+            if (!PendingOperationsQueue.TryDequeue(out PendingOperations operation))
             {
                 return;
             }
 
             pendingOperationsTimer.Stop();
-
-            PendingOperations operation = PendingOperationsQueue.Dequeue();
 
             switch (operation)
             {
@@ -1789,7 +1787,17 @@ namespace AvSrvEngine
             try
             {
                 T retrievedItem;
-                return blockingCollection.TryTake(out retrievedItem);
+                // Takes the items in turn and puts back all but the given one.
+                lock (blockingCollection)
+                {
+                    for (int count = blockingCollection.Count; count > 0 && blockingCollection.TryTake(out retrievedItem); count--)
+                    {
+                        if (EqualityComparer<T>.Default.Equals(retrievedItem, item))
+                            return true;
+                        AddItem(blockingCollection, retrievedItem);
+                    }
+                }
+                return false;
             }
             catch (InvalidOperationException ex)
             {

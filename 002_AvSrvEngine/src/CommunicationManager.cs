@@ -75,7 +75,12 @@ namespace AvSrvEngine
             // elsewhere.
             Subscriber = OperationContext.Current.GetCallbackChannel<IServiceCallback>();
             if(CommunicationObject != null){
-                // Every call attaches another set of handlers to the channel.
+                // Detached first, so a channel that subscribes again keeps one set of handlers.
+                CommunicationObject.Opened -= CommunicationObject_Opened;
+                CommunicationObject.Opening -= CommunicationObject_Opening;
+                CommunicationObject.Closed -= CommunicationObject_Closed;
+                CommunicationObject.Closing -= CommunicationObject_Closing;
+                CommunicationObject.Faulted -= CommunicationObject_Faulted;
                 CommunicationObject.Opened += CommunicationObject_Opened;
                 CommunicationObject.Opening += CommunicationObject_Opening;
                 CommunicationObject.Closed += CommunicationObject_Closed;
@@ -97,8 +102,10 @@ namespace AvSrvEngine
         }
         void CommunicationObject_Faulted(object sender, EventArgs e)
         {
-            // Faulted and Closed both drop the subscriber, so IsOpen turns false.
-            Unsubscribe();
+            // Faulted and Closed of the current channel both drop the subscriber, so IsOpen turns
+            // false. Those of an earlier channel leave the current subscriber in place.
+            if (ReferenceEquals(sender, Subscriber))
+                Unsubscribe();
             Log.Write("CommunicationObject_Faulted", false);
         }
         void CommunicationObject_Closing(object sender, EventArgs e)
@@ -107,7 +114,8 @@ namespace AvSrvEngine
         }
         void CommunicationObject_Closed(object sender, EventArgs e)
         {
-            Unsubscribe();
+            if (ReferenceEquals(sender, Subscriber))
+                Unsubscribe();
             Log.Write("CommunicationObject_Closed", false);
         }
         void CommunicationObject_Opening(object sender, EventArgs e)

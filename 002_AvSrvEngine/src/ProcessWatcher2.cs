@@ -120,10 +120,11 @@ namespace AvSrvEngine
                 InstanceEvent instanceEvent = InstanceEvent.Unknown;
 
                 // Handlers run while locker is held, so constructing or disposing a watcher on
-                // another thread waits until every handler returns.
+                // another thread waits until every handler returns. They run over a copy of the
+                // list, so a handler may dispose its own watcher.
                 lock (locker)
                 {
-                    foreach (ProcessWatcher2 pr in listeners)
+                    foreach (ProcessWatcher2 pr in listeners.ToArray())
                     {
                         switch (eventType)
                         {

@@ -260,7 +260,7 @@ namespace AvSrvEngine
                 {
                     if (item.Equals(i))
                     {
-                        _items.Remove(item);
+                        _items.Remove(i);
                         break;
                     }
                 }

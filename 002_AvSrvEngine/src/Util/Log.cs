@@ -120,15 +120,19 @@ namespace AvSrvEngine.Util
             string info = "_______________________________________________________________________________________________\r\n" +
                         "Closed session for: " + _logFile + "\r\n" +
                         "===============================================================================================";
-            try
+            // Holds Sync like the writers, so no entry is appended after the footer.
+            lock (Sync)
             {
-                File.AppendAllText(_logFile, info);
-                // IsOpen is cleared only when the footer is written; if the append fails, the
-                // session still counts as open.
-                IsOpen = false;
-                return;
+                try
+                {
+                    File.AppendAllText(_logFile, info);
+                    // IsOpen is cleared only when the footer is written; if the append fails, the
+                    // session still counts as open.
+                    IsOpen = false;
+                    return;
+                }
+                catch { return; }
             }
-            catch { return; }
 
         }
 
@@ -160,8 +164,9 @@ namespace AvSrvEngine.Util
             if (!IsOpen)
                 return;
 
-            // The message argument is not written; the title is always this fixed text.
-            StringBuilder builder = new StringBuilder("Started with params: ");
+            // The message is the title, e.g. "Started with params" and {"a","b"} give "Started
+            // with params: a, b".
+            StringBuilder builder = new StringBuilder(message + ": ");
             foreach (string s in args)
             {
                 builder.Append(s);
@@ -171,8 +176,7 @@ namespace AvSrvEngine.Util
 
             if (args.Length > 0)
             {
-                // Drops the trailing ", " after the last argument, e.g. {"a","b"} gives "Started
-                // with params: a, b".
+                // Drops the trailing ", " after the last argument.
                 builder.Length = builder.Length - 2;
             }
             else
@@ -375,7 +379,7 @@ namespace AvSrvEngine.Util
                     string ext = Path.GetExtension(_logFile);
                     // The wildcard also matches other files that share the name prefix, such as
                     // "app.log.bak" for "app.log", and they all take part in picking the index.
-                    string[] files = Directory.GetFiles(Path.GetDirectoryName(_logFile), fileName + "*");
+                    string[] files = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(_logFile)), fileName + "*");
 
                     int max = 0;
                     foreach (string f in files)
@@ -400,7 +404,7 @@ namespace AvSrvEngine.Util
                     // The next copy gets one above the highest existing index, e.g. app.log,
                     // app1.log and app2.log lead to app3.log.
                     max++;
-                    string newFilePath = Path.GetDirectoryName(_logFile) + "\\" + fileName + max.ToString() + ext;
+                    string newFilePath = Path.GetDirectoryName(Path.GetFullPath(_logFile)) + "\\" + fileName + max.ToString() + ext;
                     // Copies and then truncates instead of moving, so the live path keeps existing
                     // at all times.
                     File.Copy(_logFile, newFilePath, true);

@@ -54,7 +54,8 @@ namespace AvSrvEngine.Util
         private static string _appDataPath;
 
         /// <summary>
-        /// The single status worker. UpdateStatus replaces it only once it has run to completion.
+        /// The single status worker. UpdateStatus replaces it once it has run to completion, and
+        /// chains a run after it otherwise.
         /// </summary>
         private static Task t4;
 
@@ -286,8 +287,13 @@ namespace AvSrvEngine.Util
             Action<WSC_SECURITY_PRODUCT_STATE, bool> actionToState =
                 (WSC_SECURITY_PRODUCT_STATE state1, bool upToDate1) =>
                 {
-                    _stackState.Push(state1);
-                    _stackUpdate.Push(upToDate1);
+                    lock (_stackState)
+                    {
+                        _stackState.Clear();
+                        _stackUpdate.Clear();
+                        _stackState.Push(state1);
+                        _stackUpdate.Push(upToDate1);
+                    }
 
                 };
 
@@ -338,9 +344,9 @@ namespace AvSrvEngine.Util
                     }
                 };
 
-            // Only one worker runs at a time. While t4 is still running, or has faulted or been
-            // cancelled, no new task starts and the existing t4 is returned. The pushed state is
-            // still picked up by that worker's next pop.
+            // Only one worker runs at a time. While t4 has not run to completion, the call is
+            // chained after it: the pushed state is picked up by that worker's next pop, or else
+            // by the chained run, which sends only a state still left on the stack.
             if (t4 == null || (t4 != null && t4.Status == TaskStatus.RanToCompletion))
             {
                 t4 = new Task(() =>
@@ -348,6 +354,10 @@ namespace AvSrvEngine.Util
                     actionState(state, upToDate);
                 });
                 t4.Start();
+            }
+            else
+            {
+                t4 = t4.ContinueWith(_ => { if (!_stackState.IsEmpty) actionState(state, upToDate); });
             }
 
             return t4;
@@ -511,11 +521,11 @@ namespace AvSrvEngine.Util
         private static string GetLastProviderNameIfExist()
         {
             // Looks for this product's existing entry in the Security Center through WMI.
-            var searcher = new System.Management.ManagementObjectSearcher(
+            using var searcher = new System.Management.ManagementObjectSearcher(
                 "root\\SecurityCenter2",
                 $"SELECT * FROM AntiVirusProduct");
 
-            var instances = searcher.Get();
+            using var instances = searcher.Get();
             var name = string.Empty;
 
             foreach (var instance in instances)
@@ -656,8 +666,9 @@ namespace AvSrvEngine.Util
                 // logged and otherwise ignored.
                 res = NativeMethods.FreeLibrary(_moduleHandleElam);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                AvServiceEng.Log.Write($"ELAM UninstallSteps: {e.Message}{e.StackTrace}", false);
             }
 
             return res;
@@ -898,7 +909,7 @@ namespace AvSrvEngine.Util
             {
                 // The runas verb requests elevation. The process is hidden and waited on for about
                 // 10 seconds, then left running if it has not exited.
-                var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     Verb = "runas",
                     Arguments = args,
