@@ -815,7 +815,8 @@ namespace AvSrvEngine
                           OpenTimeout = System.TimeSpan.MaxValue,
                           ReceiveTimeout = System.TimeSpan.MaxValue
                       },
-                    new Uri($"net.tcp://localhost:{HostPort}/" + name));
+                    // The loopback address keeps the listener to this machine, as a named pipe is.
+                    new Uri($"net.tcp://127.0.0.1:{HostPort}/" + name));
 
                 Host.Faulted += OnHostFaulted;
                 Host.Opened += Host_Opened;
