@@ -151,7 +151,8 @@ namespace Helper
             if (Proxy == null)
             {
                 // A new event is made with each proxy so a signal left over from an earlier
-                // connection is not carried into this one.
+                // connection is not carried into this one; the old one is released.
+                waitForSettingsResult?.Dispose();
                 waitForSettingsResult = new AutoResetEvent(false);
                 Proxy = new AvServiceProxy();
 
@@ -188,8 +189,8 @@ namespace Helper
                 Proxy.GetState();
             }
 
-            // Each call adds this handler again, so repeated calls make SettingsLoaded be set more
-            // than once for a single load.
+            // The handler is removed first, so repeated calls keep a single copy of it.
+            Global.Settings.ReportSettingsLoaded -= Settings_ReportOptionsLoaded;
             Global.Settings.ReportSettingsLoaded += Settings_ReportOptionsLoaded; ;
             
             Logger.AppendLine("Proxy.GetOptions();", string.Empty);

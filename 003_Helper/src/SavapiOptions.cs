@@ -45,18 +45,19 @@ namespace Helper
         /// </summary>
         public SavapiOptions()
         {
-            // The constructor reads the file and only fills in defaults and saves when the parser
-            // reports it empty.
+            // The constructor reads the file and only fills in defaults and saves when it holds
+            // nothing or the parser reports it empty.
             bool isEmpty = false;
             var loadedSettings = new Settings(this.Path);
             try
             {
                 loadedSettings.Load();
+                isEmpty = loadedSettings.Table.Count == 0;
             }
             catch (Exception ex)
             {
-                // Only this exact parser message counts as an empty file. Any other load failure
-                // keeps the object as it is, skips the defaults and saves nothing.
+                // Of the load failures, only this exact parser message counts as an empty file. Any
+                // other load failure keeps the object as it is, skips the defaults and saves nothing.
                 isEmpty = ex.Message.Equals("XML-parser: no data inside");
             }
 
@@ -72,7 +73,7 @@ namespace Helper
             }
             else
             {
-                this.m_settingsInstance = new Settings();
+                this.m_settingsInstance = loadedSettings;
                 SavapiOptions.LoadDefaults(this.m_settingsInstance);
             }
 
@@ -322,17 +323,19 @@ namespace Helper
         {
             get
             {
-                // The match is exact and case-sensitive. Null or unrecognised text reads as
-                // LevelDefault.
+                // The match is exact and case-sensitive, on the names the setter writes and the
+                // service reads. Null or unrecognised text reads as LevelDefault.
                 switch (this.m_settingsInstance.Get("HeuristicLevel"))
                 {
-                    case "HeuristicDefault":
+                    case "Normal":
                         return HeuristicDetectionLevels.LevelDefault;
-                    case "HeuristicError":
+                    case "LevelError":
                         return HeuristicDetectionLevels.LevelError;
-                    case "HeuristicVeryLow":
+                    case "Disable":
+                        return HeuristicDetectionLevels.Disable;
+                    case "Lazy":
                         return HeuristicDetectionLevels.LevelVeryLow;
-                    case "HeuristicHigh":
+                    case "High":
                         return HeuristicDetectionLevels.LevelHigh;
                 }
                 return HeuristicDetectionLevels.LevelDefault;

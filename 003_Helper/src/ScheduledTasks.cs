@@ -675,7 +675,7 @@ namespace Helper
             try
             {
                 // Only the file's existence is checked elsewhere; it holds no content.
-                File.Create(Helper.AppData + Helper.DefaultScanTaskStateTxt);
+                File.Create(Helper.AppData + Helper.DefaultScanTaskStateTxt).Dispose();
             }
             catch
             {
@@ -816,9 +816,9 @@ namespace Helper
                 return ScanTypes.Invalid;
             }
 
-            // The scan type is the third space-separated token, so the arguments need at least
-            // three tokens.
-            return ScanType.StringToTypeOfScan(arguments.Split(' ')[2]);
+            // The scan type is the third space-separated token; with fewer than three tokens the
+            // type is Invalid.
+            return ScanType.StringToTypeOfScan(arguments.Split(' ').ElementAtOrDefault(2));
         }
 
         public static void RemoveScanTask(ScanTask task)
@@ -886,10 +886,9 @@ namespace Helper
                     return;
                 }
 
-                // RemoveScanTask also deletes the folder list file for this guid and, for the
-                // empty guid, the default-task state file, so toggling the default task clears
-                // that state file as well.
-                RemoveScanTask(scanTask);
+                // Only the scheduler's task is deleted: the folder list file for this guid and the
+                // default-task state file stay for the task created again below.
+                DeleteTask(scanTask.TaskName);
 
                 // Enabled is flipped on the passed object itself, so the caller's ScanTask holds
                 // the new state.

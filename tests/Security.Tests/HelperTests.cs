@@ -209,6 +209,25 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void CreateChannelEndsWhenTheServiceNeverReplies()
+        {
+            var manager = AvServiceEng.CommMgr;
+            var proxy = new AvServiceProxy();
+            AvServiceEng.CommMgr = null;
+            try
+            {
+                var channel = new Thread(() => proxy.CreateChannel()) { IsBackground = true };
+                channel.Start();
+                Assert.True(channel.Join(20000));
+            }
+            finally
+            {
+                AvServiceEng.CommMgr = manager;
+                proxy.Dispose();
+            }
+        }
+
+        [Fact]
         public void CreateProxyConnectsAndLoadsTheOptions()
         {
             Assert.True(fixture.Connected);
@@ -276,16 +295,35 @@ namespace Security.Tests
         public void OptionsReadTheirStoredTextOrFallBack()
         {
             var options = NewOptions();
-            options.Load("HeuristicLevel = HeuristicHigh\nCleanAction = DeleteItem\nLastUpdateResult = 1\nScanType = Sometimes\nVdfVersion = \n");
+            options.Load("HeuristicLevel = High\nCleanAction = DeleteItem\nLastUpdateResult = 1\nScanType = Sometimes\nVdfVersion = \n");
             Assert.Equal(HeuristicDetectionLevels.LevelHigh, options.HeuristicLevel);
             Assert.Equal(SavapiHelper.CleanAction.DeleteItem, options.CleanAction);
             Assert.Equal((UpdateResult)1, options.LastUpdateResult);
             Assert.Equal(ScanTypes.QuickScan, options.ScanType);
             Assert.Equal(new Version(8, 16, 32, 22), options.VdfVersion);
             File.Delete(options.Path);
-            options.Load("HeuristicLevel = Lazy\nCleanAction = Quarantine\n");
+            options.Load("HeuristicLevel = HeuristicHigh\nCleanAction = Quarantine\n");
             Assert.Equal(HeuristicDetectionLevels.LevelDefault, options.HeuristicLevel);
             Assert.Equal(SavapiHelper.CleanAction.DisplayInTaskbar, options.CleanAction);
+        }
+
+        [Fact]
+        public void OptionsFromAnEmptyFileGetTheDefaultsInThatFile()
+        {
+            File.WriteAllText(new SavapiOptions().Path, string.Empty);
+            Assert.True(new SavapiOptions().ScanArchive);
+            Assert.Contains("ScanArchive = True", File.ReadAllText(new SavapiOptions().Path));
+        }
+
+        [Fact]
+        public void HeuristicLevelReadsBackAsSet()
+        {
+            var options = NewOptions();
+            foreach (var level in new[] { HeuristicDetectionLevels.Off, HeuristicDetectionLevels.Lazy, HeuristicDetectionLevels.High, HeuristicDetectionLevels.Normal })
+            {
+                options.HeuristicLevel = level;
+                Assert.Equal(level, new SavapiOptions().HeuristicLevel);
+            }
         }
 
         [Fact]
@@ -304,7 +342,9 @@ namespace Security.Tests
         public void ScanTasksAreSavedReadChangedAndRemoved()
         {
             var guid = Guid.NewGuid();
-            var task = new ScanTask { ScheduleID = 7, Arguments = $"-scan 7 FullScan {guid}", StartDt = new DateTime(2030, 1, 1, 6, 27, 0), Monday = true };
+            var task = new ScanTask { ScheduleID = 7, Arguments = $"-scan 7 FullScan {guid}", Guid = guid, StartDt = new DateTime(2030, 1, 1, 6, 27, 0), Monday = true };
+            var folders = Helper.Helper.ScanFolderListFileSchedulerPrefix + guid;
+            File.WriteAllText(folders, "/tmp");
             ScheduledTasks.SaveScanTask(task);
             var read = ScheduledTasks.LoadScanTasksAndPerformCleanup().Single(t => t.ScheduleID == 7);
             Assert.Equal(ScanTypes.FullScan, read.ScanType.ScanToPerform);
@@ -314,6 +354,7 @@ namespace Security.Tests
 
             ScheduledTasks.EnableDisableScanTask(task);
             Assert.False(ScheduledTasks.LoadScanTasksAndPerformCleanup().Single(t => t.ScheduleID == 7).Enabled);
+            Assert.True(File.Exists(folders));
             ScheduledTasks.RemoveScanTask(task);
             Assert.DoesNotContain(ScheduledTasks.LoadScanTasksAndPerformCleanup(), t => t.ScheduleID == 7);
         }

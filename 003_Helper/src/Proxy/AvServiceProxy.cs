@@ -566,7 +566,7 @@ namespace Helper.Proxy
                 Console.WriteLine("bewteen:" + id);
                 _proxy.Subscribe(Guid.NewGuid(),id);
                 Console.WriteLine("Press <ENTER> to terminate client.");
-                _autoEventReply.WaitOne();
+                _autoEventReply.WaitOne(9999);
 
             }
 
@@ -720,7 +720,7 @@ namespace Helper.Proxy
             {
 
                 Global.Proxy.GetState();
-                Thread.Sleep(200);
+                _autoEventState?.WaitOne(5555);
 
                 var ss = (AvState != SavapiHelper.SavapiState.Scanning
                           && AvState != SavapiHelper.SavapiState.Closed &&
@@ -1071,11 +1071,12 @@ namespace Helper.Proxy
             catch (IOException ioe)
             {
                 EventLog("Helper AA: " + ioe.Message);
-
+                return;
             }
             catch (Exception e)
             {
                 EventLog(e.ToString());
+                return;
             }
             try
             {
@@ -1106,6 +1107,7 @@ namespace Helper.Proxy
             catch (Exception e)
             {
                 EventLog("Helper RQ: " + e.Message);
+                return;
             }
             try
             {
@@ -1149,6 +1151,7 @@ namespace Helper.Proxy
             catch (Exception e)
             {
                 EventLog("Helper DFQ: " + e.Message);
+                return;
             }
             try
             {
