@@ -857,15 +857,19 @@ namespace Helper
         {
             get
             {
-                // Only "QuickScan", "FullScan" and "CustomScan" map, case-sensitively. Anything
+                // "QuickScan", "FullScan" and "CustomScan" map, case-sensitively, and so do "Quick",
+                // "Deep" and "Custom", the names the same values may be stored under. Anything
                 // else, including null, reads as QuickScan, which is the LoadDefaults value.
                 switch (this.m_settingsInstance.Get("ScanType"))
                 {
                     case "QuickScan":
+                    case "Quick":
                         return ScanTypes.QuickScan;
                     case "FullScan":
+                    case "Deep":
                         return ScanTypes.FullScan;
                     case "CustomScan":
+                    case "Custom":
                         return ScanTypes.CustomScan;
                 }
 
@@ -929,17 +933,20 @@ namespace Helper
         {
             get
             {
-                // The match on the stored text is exact and case-sensitive. Null or any other text
-                // reads as DisplayInTaskbar, the same value LoadDefaults writes.
+                // The match on the stored text is exact and case-sensitive; "Quarantine" and
+                // "Delete" are the other names of QuarantineItem and DeleteItem. Null or any other
+                // text reads as DisplayInTaskbar, the same value LoadDefaults writes.
                 switch (this.m_settingsInstance.Get("CleanAction"))
                 {
                     case "DisplayInTaskbar":
                         return SavapiHelper.CleanAction.DisplayInTaskbar;
                     case "QuarantineItem":
+                    case "Quarantine":
                         return SavapiHelper.CleanAction.QuarantineItem;
                     case "AccessDenied":
                         return SavapiHelper.CleanAction.AccessDenied;
                     case "DeleteItem":
+                    case "Delete":
                         return SavapiHelper.CleanAction.DeleteItem;
                     case "Unknown":
                         return SavapiHelper.CleanAction.Unknown;

@@ -302,7 +302,7 @@ namespace Security.Tests
             Assert.Equal(ScanTypes.QuickScan, options.ScanType);
             Assert.Equal(new Version(8, 16, 32, 22), options.VdfVersion);
             File.Delete(options.Path);
-            options.Load("HeuristicLevel = HeuristicHigh\nCleanAction = Quarantine\n");
+            options.Load("HeuristicLevel = HeuristicHigh\nCleanAction = Sometimes\n");
             Assert.Equal(HeuristicDetectionLevels.LevelDefault, options.HeuristicLevel);
             Assert.Equal(SavapiHelper.CleanAction.DisplayInTaskbar, options.CleanAction);
         }
@@ -316,7 +316,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void HeuristicLevelReadsBackAsSet()
+        public void HeuristicLevelScanTypeAndCleanActionReadBackAsSet()
         {
             var options = NewOptions();
             foreach (var level in new[] { HeuristicDetectionLevels.Off, HeuristicDetectionLevels.Lazy, HeuristicDetectionLevels.High, HeuristicDetectionLevels.Normal })
@@ -324,6 +324,10 @@ namespace Security.Tests
                 options.HeuristicLevel = level;
                 Assert.Equal(level, new SavapiOptions().HeuristicLevel);
             }
+            options.ScanType = ScanTypes.FullScan;
+            options.CleanAction = SavapiHelper.CleanAction.QuarantineItem;
+            Assert.Equal(ScanTypes.FullScan, new SavapiOptions().ScanType);
+            Assert.Equal(SavapiHelper.CleanAction.QuarantineItem, new SavapiOptions().CleanAction);
         }
 
         [Fact]
