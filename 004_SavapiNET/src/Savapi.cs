@@ -389,7 +389,14 @@ namespace SavapiNET
                     BlackoutTimeout = 1
                 };
             // Internally calls platform init as well
-            CheckResult(NativeMethods.SAVAPI_initialize(ref globalInitProperties));
+            Status initStatus = NativeMethods.SAVAPI_initialize(ref globalInitProperties);
+            // A failed init is followed by no Uninitialize, so the library loaded above is freed here.
+            if (initStatus != Status.Success && initStatus != Status.Busy && savapiModuleHandle != nint.Zero)
+            {
+                NativeMethods.FreeLibrary(savapiModuleHandle);
+                savapiModuleHandle = nint.Zero;
+            }
+            CheckResult(initStatus);
 
             // Scanner sync structures must exist before APC or OA start, since those can create
             // scanners.
@@ -435,10 +442,13 @@ namespace SavapiNET
         private static int OnAccessUninitCallback(nint savapi_fd)
         {
             onAccessPtrScannersMutex.WaitOne();
-            // Find returns null when the descriptor was never recorded, and the dispose below then
-            // throws on the native callback thread.
+            // The entry is removed, as the engine may give its descriptor to a later instance; a
+            // descriptor never recorded (Find returns null) has no scanner to release.
             OnAccessPtrScanners oaptrsoc = onAccessPtrScanners.Find(val => (val.savapi_fd == savapi_fd));
+            onAccessPtrScanners.Remove(oaptrsoc);
             onAccessPtrScannersMutex.ReleaseMutex();
+            if (oaptrsoc == null)
+                return 0;
             OnAccessInstanceEventArgs eventArgs = new OnAccessInstanceEventArgs(ref oaptrsoc.scanner);
             OnAccessScannerUninitCallback.SafeInvoke(null, eventArgs);
             oaptrsoc.scanner.Dispose();
@@ -469,10 +479,11 @@ namespace SavapiNET
             lock (lockOnAccess)
             {
                 LoggingHelper.TraceMessage("OnAccessStartScan IsOaAccessEnabled = " + IsOaAccessEnabled.ToString());
-                // The enabled flag is set even when the native call fails; a failing status is
+                // The enabled flag is set only when the native call succeeds; a failing status is
                 // only traced, never thrown, despite the documented exception.
                 Status status = NativeMethods.SAVAPI_OA_start_scan();
-                IsOaAccessEnabled = true;
+                if (status == Status.Success || status == Status.Busy)
+                    IsOaAccessEnabled = true;
                 LoggingHelper.TraceMessage("IsOaAccessEnabled? " + IsOaAccessEnabled.ToString());
                 try
                 {
@@ -498,8 +509,9 @@ namespace SavapiNET
             {
                 LoggingHelper.TraceMessage("OnAccessStopScan IsOaAccessEnabled = " + IsOaAccessEnabled.ToString());
                 Status status = NativeMethods.SAVAPI_OA_stop_scan();
-                // Cleared regardless of the native status; failures are only traced.
-                IsOaAccessEnabled = false;
+                // Cleared only when the native call succeeds; failures are only traced.
+                if (status == Status.Success || status == Status.Busy)
+                    IsOaAccessEnabled = false;
                 try
                 {
                     CheckResult(status);
@@ -526,33 +538,38 @@ namespace SavapiNET
            EngineReloaded.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.ReloadStarted));
             Status status = Status.Success;
 
-            // The engine files are moved to a new folder and the reload uses a clone so the stored
-            // init properties keep their original paths.
-            using (EngineReloadHelper reloadHelper = new EngineReloadHelper(globalInitProperties.EngineDirectoryPath))
-            {
-                reloadHelper.MoveEngineFiles();
-                SavapiGlobalInitProperties globalInitPropertiesClone = globalInitProperties.Clone();
-                globalInitPropertiesClone.EngineDirectoryPath = reloadHelper.MovedDirectory;
-                globalInitPropertiesClone.VdfsDirectoryPath = reloadHelper.MovedDirectory;
-                status = ReloadEngine(globalInitPropertiesClone);
-            }
-            // Scanners are released or reinitialized under the global scanner mutex so no scan
-            // runs against a half-reloaded engine.
-            Scanner.globalMutex.WaitOne();
+            // SignalReloadDone follows ReloadStarted also when the reload fails or throws, so
+            // listeners waiting for it are released.
             try
             {
-                if (status != Status.Success)
+                // The engine files are moved to a new folder and the reload uses a clone so the stored
+                // init properties keep their original paths.
+                using (EngineReloadHelper reloadHelper = new EngineReloadHelper(globalInitProperties.EngineDirectoryPath))
                 {
-                    // On failure scanners are told to release and SignalReloadDone is not raised.
-                    Scanner.EngineReload.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.ReleaseScannerForEngineReload));
+                    reloadHelper.MoveEngineFiles();
+                    SavapiGlobalInitProperties globalInitPropertiesClone = globalInitProperties.Clone();
+                    globalInitPropertiesClone.EngineDirectoryPath = reloadHelper.MovedDirectory;
+                    globalInitPropertiesClone.VdfsDirectoryPath = reloadHelper.MovedDirectory;
+                    status = ReloadEngine(globalInitPropertiesClone);
                 }
-                else
+                // Scanners are released or reinitialized under the global scanner mutex so no scan
+                // runs against a half-reloaded engine.
+                Scanner.globalMutex.WaitOne();
+                try
                 {
-                    Scanner.EngineReload.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.ReinitializeScanner));
-                    EngineReloaded.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.SignalReloadDone));
+                    if (status != Status.Success)
+                    {
+                        // On failure scanners are told to release.
+                        Scanner.EngineReload.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.ReleaseScannerForEngineReload));
+                    }
+                    else
+                    {
+                        Scanner.EngineReload.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.ReinitializeScanner));
+                    }
                 }
+                finally { Scanner.globalMutex.ReleaseMutex();  }
             }
-            finally { Scanner.globalMutex.ReleaseMutex();  }
+            finally { EngineReloaded.SafeInvoke(null, new ReloadEngineEventArgs(ReloadEvent.SignalReloadDone)); }
         }
 
         /// <summary>
@@ -619,6 +636,8 @@ namespace SavapiNET
             if (savapiModuleHandle != nint.Zero)
                 NativeMethods.FreeLibrary(savapiModuleHandle);
             savapiModuleHandle = nint.Zero;
+            // a later Initialize sets these again for what it starts
+            oaInitialized = apcInitialized = false;
             // uninit deletes sync structures
             Scanner.DisposeSyncStructures();
             // Cleared last so IsInitialized turns false only after teardown.

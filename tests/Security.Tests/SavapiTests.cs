@@ -166,6 +166,44 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void UninitializeAfterAnInitializeThatFoundTheEngineUpReleasesTheOnAccessScanners()
+        {
+            var created = new List<Scanner>();
+            var released = new List<Scanner>();
+            EventHandler<OnAccessInstanceEventArgs> init = (s, e) => created.Add(e.scanner), uninit = (s, e) => released.Add(e.scanner);
+            Savapi.OnAccessScannerInitCallback += init;
+            Savapi.OnAccessScannerUninitCallback += uninit;
+            try
+            {
+                Savapi.Initialize(1, onAccessScan: OnAccessScan.Enabled);
+                Savapi.OnAccessCreateScanners();
+                Assert.Equal(Status.AlreadyInitialized, Assert.Throws<SavapiException>(() => Savapi.Initialize(1, onAccessScan: OnAccessScan.Enabled)).Code);
+                Savapi.Uninitialize();
+                created.Clear();
+                Savapi.Initialize(1, onAccessScan: OnAccessScan.Enabled);
+                Savapi.OnAccessCreateScanners();
+                Savapi.Uninitialize();
+                Assert.NotEmpty(released);
+                Assert.Equal(created, released);
+            }
+            finally
+            {
+                Savapi.OnAccessScannerInitCallback -= init;
+                Savapi.OnAccessScannerUninitCallback -= uninit;
+            }
+        }
+
+        [Fact]
+        public void UninitializeEndsOnAccessAndCloud()
+        {
+            Savapi.Initialize(1, ProtectionCloud.Enabled, OnAccessScan.Enabled);
+            Savapi.Uninitialize();
+            Savapi.Initialize(1);
+            Assert.False(Savapi.IsOnAccessInitialized);
+            Assert.False(Savapi.IsApcInitialized);
+        }
+
+        [Fact]
         public void ReloadsRaiseEngineReloadedAndReadChangedDefinitions()
         {
             Savapi.Initialize(1);
@@ -180,6 +218,27 @@ namespace Security.Tests
                 SetDefinitions("version 8.20.32.0");
                 Savapi.ReloadEngine();
                 Assert.Equal(new Version(8, 20, 32, 0), Savapi.VdfVersion);
+                Assert.Equal(new[] { ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone, ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone }, events.ToArray());
+            }
+            finally
+            {
+                Savapi.EngineReloaded -= reloaded;
+            }
+        }
+
+        [Fact]
+        public void ReloadEngineSignalsDoneAlsoWhenTheReloadFails()
+        {
+            Savapi.Initialize(1);
+            var events = new List<ReloadEvent>();
+            EventHandler<ReloadEngineEventArgs> reloaded = (s, e) => events.Add(e.ReloadEvent);
+            Savapi.EngineReloaded += reloaded;
+            try
+            {
+                File.Delete(Path.Combine(engine, Updater.DefinitionsFile));
+                Savapi.ReloadEngine();
+                Directory.Delete(engine, true);
+                Assert.Throws<DirectoryNotFoundException>(() => Savapi.ReloadEngine());
                 Assert.Equal(new[] { ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone, ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone }, events.ToArray());
             }
             finally
