@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using SavapiNET;
 using Xunit;
@@ -204,12 +205,13 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ReloadsRaiseEngineReloadedAndReadChangedDefinitions()
+        public void ReloadsRaiseEngineReloadedReadChangedDefinitionsAndSignalDoneAlsoWhenTheyFail()
         {
             Savapi.Initialize(1);
             var events = new List<ReloadEvent>();
             EventHandler<ReloadEngineEventArgs> reloaded = (s, e) => events.Add(e.ReloadEvent);
             Savapi.EngineReloaded += reloaded;
+            var reload = new[] { ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone };
             try
             {
                 SetDefinitions("version 8.20.31.0");
@@ -218,28 +220,14 @@ namespace Security.Tests
                 SetDefinitions("version 8.20.32.0");
                 Savapi.ReloadEngine();
                 Assert.Equal(new Version(8, 20, 32, 0), Savapi.VdfVersion);
-                Assert.Equal(new[] { ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone, ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone }, events.ToArray());
-            }
-            finally
-            {
-                Savapi.EngineReloaded -= reloaded;
-            }
-        }
+                Assert.Equal(reload.Concat(reload), events);
 
-        [Fact]
-        public void ReloadEngineSignalsDoneAlsoWhenTheReloadFails()
-        {
-            Savapi.Initialize(1);
-            var events = new List<ReloadEvent>();
-            EventHandler<ReloadEngineEventArgs> reloaded = (s, e) => events.Add(e.ReloadEvent);
-            Savapi.EngineReloaded += reloaded;
-            try
-            {
+                events.Clear();
                 File.Delete(Path.Combine(engine, Updater.DefinitionsFile));
                 Savapi.ReloadEngine();
                 Directory.Delete(engine, true);
                 Assert.Throws<DirectoryNotFoundException>(() => Savapi.ReloadEngine());
-                Assert.Equal(new[] { ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone, ReloadEvent.ReloadStarted, ReloadEvent.SignalReloadDone }, events.ToArray());
+                Assert.Equal(reload.Concat(reload), events);
             }
             finally
             {
